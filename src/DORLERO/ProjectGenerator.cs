@@ -21,7 +21,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Linq;
 
-namespace DORLERO
+namespace EW
 {
     public partial class ProjectGenerator
     {
@@ -1110,7 +1110,7 @@ namespace DORLERO
                     if (commitId?.ToLower() == "head")
                     {
                         //checkout index head to working directory
-                        repo.Commands.Checkout(branch);
+                        Commands.Checkout(repo, branch);
                     }
                     else
                     {
@@ -1134,7 +1134,7 @@ namespace DORLERO
 
                         // Checking out the commit updates the working copy, so tempfile now has
                         // that commit's content.
-                        repo.Commands.Checkout(commitold);
+                        Commands.Checkout(repo, commitold);
                     }
 
                     //copy file to project proj folder
@@ -1143,7 +1143,7 @@ namespace DORLERO
                     // After an older commit is restored, the branch is checked out again so the
                     // working copy goes back to the branch.
                     if (commitId?.ToLower() != "head")
-                        repo.Commands.Checkout(branch);
+                        Commands.Checkout(repo, branch);
 
                     AGPVars.STATUS.CloseStatus();
                     return true;

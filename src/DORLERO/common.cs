@@ -9,7 +9,7 @@ using System.Text;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 
-namespace DORLERO
+namespace EW
 {
     internal static class common
     {

@@ -26,24 +26,6 @@ namespace EW
 {
     public partial class ProjectGenerator
     {
-        /// <summary>
-        /// One entry of SyncList, built only by AddSyncItem; in this code ItemAction holds A, C or
-        /// D and ItemType holds a table type or "Field".
-        /// </summary>
-        class AGSyncItem
-        {
-            public string ItemAction;
-            public string ItemType;
-            public string ItemTableName;
-            public string ItemFieldName;
-            public string ItemMessage;
-            /// <summary>
-            /// Filled only for rename entries from the mapping dialogues, with the item's name
-            /// after the rename; every other caller passes empty strings.
-            /// </summary>
-            public string ItemNewTableName;
-            public string ItemNewFieldName;
-        }
         #region Class Internal Functions
         /// <summary>
         /// Lets the user map saved tables, views and fields that are missing from the schema onto

@@ -19,7 +19,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Diagnostics;
 using System.Linq;
-using ewconvert3_csharp;
 using LibGit2Sharp;
 using Esprima;
 using Newtonsoft.Json;

@@ -259,12 +259,12 @@ namespace EW
             bool result = true;
             try
             {
-                JavaScriptParser jsParser = new JavaScriptParser(str);
+                JavaScriptParser jsParser = new JavaScriptParser();
                 // Get an abstract syntax tree.
-                Program program = jsParser.ParseProgram();
+                Program program = jsParser.ParseScript(str);
                 if (program.Type == Nodes.Program)
                 {
-                    foreach (Esprima.Ast.IStatementListItem item in program.Body)
+                    foreach (Esprima.Ast.Statement item in program.Body)
                     {                        
                         // ExpressionStatement nodes return a bool. Other statement kinds, such as
                         // declarations, fall to the default branch in GetCondExpr and count as
@@ -507,7 +507,7 @@ namespace EW
             {
                 AGPControl c = Project.ControlItem(i);
                 if (c.CtrlType.ToLowerInvariant() == "folder" && !string.IsNullOrEmpty(c.CtrlOFolder) && c.CtrlOFolder != "_security" && !c.CtrlOFolderJson.Contains("{"))
-                    folder = OutDSN(c.CtrlOFolder);
+                    folder = OutDSN(c.CtrlOFolder, string.Empty, false);
             }
         }
 
@@ -673,7 +673,7 @@ namespace EW
                 for(int y=0; y < langfiles.Length; y++)
                 {
                     string lngFile = langfiles[y];
-                    doubleFileName = AGPVars.doublequote(lngFile);
+                    doubleFileName = AGPVars.doublequote(lngFile, 0);
                     string lngLower = doubleFileName;
                     string fileId = Project.Language.GetFileId(lngLower);
                     string id = fileId;
@@ -687,7 +687,7 @@ namespace EW
                         // the project's "_language" folder. Example: if GetFileId returns "en",
                         // the second copy is "en.json", registered as "@lang_en.json".
                         string serverPath = Path.Combine(GetServerPath(Project.Destination, apiExt), GetFolderByID("_language", apiExt));
-                        if (CreateLangFile("@lang_" + lngLower, "Creating language file " + lngLower + "...", "Create language file", AGPVars.LanguageFolder + "\\" + doubleFileName, serverPath, lngLower, testrun, Project.MultiLanguage))
+                        if (CreateLangFile("@lang_" + lngLower, "Creating language file " + lngLower + "...", "Create language file", AGPVars.LanguageFolder + "\\" + doubleFileName, serverPath, lngLower, testrun, Project.MultiLanguage, false))
                             created++;
 
                         lngLower = fileId + ".json";

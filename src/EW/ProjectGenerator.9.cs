@@ -537,7 +537,7 @@ namespace EW {
 				CreateScript(sFile);
 				if (!String.IsNullOrEmpty(Project.ProjErr)) {
 					sFile += Project.ProjErr + "\r\n";
-					SaveDataToFile(outfile, sFile);
+					SaveDataToFile(outfile, sFile, false);
 					Project.ProjErr = Ctrl.CtrlIFiles + ": " + Project.ProjErr;
 					return;
 				}
@@ -573,7 +573,7 @@ namespace EW {
 					if (!String.IsNullOrEmpty(Project.ProjErr)) {
 						objScript.Add(Project.ProjErr + "\r\n");
 						string tmp = string.Join("", objScript.ToArray());
-						SaveDataToFile(outfile, tmp);
+						SaveDataToFile(outfile, tmp, false);
 						Project.ProjErr = _contentFileName + ": " + Project.ProjErr;
 						return;
 					}
@@ -607,7 +607,7 @@ namespace EW {
 
 			// Save to file
 
-			SaveDataToFile(outfile, cont); // overwrite
+			SaveDataToFile(outfile, cont, false); // overwrite
 		}
 
 		// Get ScriptFunctionName from Control

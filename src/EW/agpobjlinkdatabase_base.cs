@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using EW;
-using EWA3;
 using Newtonsoft.Json;
 using System.Xml.Serialization;
 

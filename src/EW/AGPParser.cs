@@ -1,0 +1,1 @@
+namespace EW { public class AGPParser { public enum AGBlockType { Content } } }

@@ -1,0 +1,5 @@
+namespace EW {
+public class AGPTable {}
+public class AGPTables {}
+public class AGPLinkTable {}
+}

@@ -1,0 +1,66 @@
+/*
+ * Stand-in for velriRio.Unzipper, the product's COM unzip component, done with
+ * System.IO.Compression. Only the members the generator sets and calls are here.
+ */
+using System;
+using System.IO;
+using System.IO.Compression;
+
+namespace velriRio
+{
+    public enum enumOverwriteModes
+    {
+        omNever,
+        omAlways
+    }
+
+    public class Unzipper
+    {
+        public string ZipName { get; set; } = string.Empty;
+        public string DestDir { get; set; } = string.Empty;
+        /// <summary>Keeps each entry's stored time on the written file; otherwise it gets the extraction time.</summary>
+        public bool RetainAttributes { get; set; }
+        /// <summary>Recreates the entries' folders; when false every file goes straight into DestDir.</summary>
+        public bool RecreateDirs { get; set; } = true;
+        public enumOverwriteModes OverwriteMode { get; set; } = enumOverwriteModes.omNever;
+
+        /// <summary>
+        /// Extracts ZipName into DestDir and returns the number of files written; errors from the
+        /// archive or disk are thrown.
+        /// </summary>
+        public int Unzip()
+        {
+            int count = 0;
+            string dest = Path.GetFullPath(DestDir);
+            Directory.CreateDirectory(dest);
+            using (ZipArchive zip = ZipFile.OpenRead(ZipName))
+            {
+                foreach (ZipArchiveEntry entry in zip.Entries)
+                {
+                    string name = entry.FullName.Replace('\\', '/');
+                    bool isDir = name.EndsWith("/");
+                    if (!RecreateDirs)
+                        name = Path.GetFileName(name.TrimEnd('/'));
+                    string target = Path.GetFullPath(Path.Combine(dest, name));
+                    if (string.IsNullOrEmpty(name))
+                        continue;
+                    if (isDir)
+                    {
+                        if (RecreateDirs)
+                            Directory.CreateDirectory(target);
+                        continue;
+                    }
+                    if (File.Exists(target) && OverwriteMode != enumOverwriteModes.omAlways)
+                        continue;
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    if (File.Exists(target))
+                        File.SetAttributes(target, FileAttributes.Normal);
+                    entry.ExtractToFile(target, true);
+                    File.SetLastWriteTime(target, RetainAttributes ? entry.LastWriteTime.DateTime : DateTime.Now);
+                    count++;
+                }
+            }
+            return count;
+        }
+    }
+}
