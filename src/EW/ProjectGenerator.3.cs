@@ -374,9 +374,9 @@ namespace EW
         /// </summary>
         private List<string> MatchNewNames(string caption, string title, string leftColumnCaption, string rightColumnCaption, List<string> newNameList, List<string> oldNameList)
         {
-            // The form is created as a COM object from its class ID and cast to
-            // velriRio.MappingForm.
-            velriRio.MappingForm mapping = (velriRio.MappingForm)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("3812714B-B340-4A0D-9D49-FB136DD413CE")));
+            // The form is created directly: Marshal.GetTypeFromCLSID, the COM route, throws on
+            // Mono.
+            velriRio.MappingForm mapping = new velriRio.MappingForm();
             mapping.Caption = caption;
             mapping.Title = title;
             mapping.LeftColumnCaption = leftColumnCaption;

@@ -31,25 +31,20 @@ namespace velriRio
         public int Unzip()
         {
             int count = 0;
-            string dest = Path.GetFullPath(DestDir);
+            string dest = Path.GetFullPath(DestDir.Replace('\\', Path.DirectorySeparatorChar));
             Directory.CreateDirectory(dest);
             using (ZipArchive zip = ZipFile.OpenRead(ZipName))
             {
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
                     string name = entry.FullName.Replace('\\', '/');
-                    bool isDir = name.EndsWith("/");
-                    if (!RecreateDirs)
-                        name = Path.GetFileName(name.TrimEnd('/'));
-                    string target = Path.GetFullPath(Path.Combine(dest, name));
-                    if (string.IsNullOrEmpty(name))
-                        continue;
-                    if (isDir)
+                    if (name.EndsWith("/"))
                     {
                         if (RecreateDirs)
-                            Directory.CreateDirectory(target);
+                            Directory.CreateDirectory(Path.Combine(dest, name));
                         continue;
                     }
+                    string target = Path.Combine(dest, RecreateDirs ? name : Path.GetFileName(name));
                     if (File.Exists(target) && OverwriteMode != enumOverwriteModes.omAlways)
                         continue;
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
