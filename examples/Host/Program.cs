@@ -4,7 +4,7 @@
  *   Host.exe [--install <folder>] [calls-file]
  * A line is a public method or property of ProjectGenerator with its arguments, separated by
  * spaces ("double quotes" keep spaces); "Name = value" sets a property; '#' starts a comment.
- * --install writes the InstallPath setting as the product's installer does (HKLM, copied to the
+ * --install writes the InstallPath and ExtensionsFolder settings as the product's installer does (HKLM, copied to the
  * user's settings by the generator at start).
  */
 using System;
@@ -26,8 +26,9 @@ static class Program
         if (i >= 0)
         {
             var v = FileVersionInfo.GetVersionInfo(typeof(ProjectGenerator).Assembly.Location);
-            string key = $"Software\\DBAppMaker\\{v.FileMajorPart}.{v.FileMinorPart}\\Settings\\General";
-            Registry.LocalMachine.CreateSubKey(key).SetValue("InstallPath", Path.GetFullPath(a[i + 1]));
+            string key = $"Software\\DBAppMaker\\{v.FileMajorPart}.{v.FileMinorPart}\\";
+            Registry.LocalMachine.CreateSubKey(key + "Settings\\General").SetValue("InstallPath", Path.GetFullPath(a[i + 1]));
+            Registry.LocalMachine.CreateSubKey(key + "Extensions").SetValue("ExtensionsFolder", Path.GetFullPath(Path.Combine(a[i + 1], "extensions")));
             a.RemoveRange(i, 2);
         }
         TextReader input = a.Count > 0 ? new StreamReader(a[0]) : Console.In;

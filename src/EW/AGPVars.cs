@@ -96,9 +96,9 @@ namespace EW
         /// <summary>Identity properties not copied from a loaded database onto a link entry.</summary>
         public static string[] LinkDbCopyExceptionList = { "DBID", "Key", "DBVar", "DBSeq" };
         /// <summary>Identity, schema and collection properties not copied between tables.</summary>
-        public static List<string> TableSyncExceptionList = new List<string> { "TblName", "TblVar", "TblSeq", "TblType", "TblSchema", "TblCaption",
-            "TblKey", "Key", "TblLoaded", "TblGen", "TblCustomSQL", "TblSQL", "TblCustomError", "TblReportType", "TblRptSrc", "LinkDBID",
-            "LinkTableName", "TblSync", "TblSyncMessage", "Fields", "_Fields", "FieldCount", "Properties", "ExtProperties" };
+        public static List<string> TableSyncExceptionList = new List<string> { "TblName", "TblVar", "TblCaption", "TblSeq", "TblType", "TblSchema",
+            "TblKey", "TblUpdatable", "TblLoaded", "TblGen", "TblCustomSQL", "TblSQL", "TblCustomError", "TblReportType", "TblRptSrc", "LinkDBID",
+            "LinkTableName", "LinkTableType", "TblError", "TblSync", "TblSyncMessage", "FieldCount", "CurrentFieldItem" };
         public static AGCustomScripts m_CustomScripts = new AGCustomScripts();
 
         /// <summary>The custom scripts of the shared project, seen as one collection.</summary>
