@@ -17,5 +17,6 @@ public class SessionTests
         Assert.NotNull(gen.Project);
         Assert.Equal(0, gen.DBCnt);
         Assert.Equal("Defaulted", gen.GetV("ProjName"));
+        TestEnv.SetReg("Settings\\Project", "ProjName", "");
     }
 }

@@ -39,9 +39,12 @@ static class TestEnv
             k.SetValue(name, value);
     }
 
+    /// <summary>A new generator, kept from finalizing: its finalizer clears the shared project of later tests.</summary>
     public static ProjectGenerator NewGen()
     {
-        return new ProjectGenerator();
+        var gen = new ProjectGenerator();
+        GC.SuppressFinalize(gen);
+        return gen;
     }
 
     /// <summary>A new folder under the run's work folder.</summary>

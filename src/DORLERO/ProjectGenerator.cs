@@ -975,7 +975,7 @@ namespace EW
                 // case as well.
                 if (IsSubDir(path2repo, path2proj))
                 {
-                    pre = path2proj.Substring(common.IncludeTrailingDelimiter(pre).Length);
+                    pre = path2proj.Substring(common.IncludeTrailingDelimiter(path2repo).Length);
                     lan = pre + "/" + stem;
                 }
 
@@ -993,8 +993,9 @@ namespace EW
                 {
                     Project._ProjectCommits.Clear();
                     // QueryBy(lan) follows the history of that one file, and Take(cnt) limits the
-                    // number of commits read.
-                    foreach (var x in repo.Commits.QueryBy(lan).Select(x => x.Commit).Take(cnt))
+                    // number of commits read. The topological order keeps each commit before its
+                    // parents when they share the same second.
+                    foreach (var x in repo.Commits.QueryBy(lan, new CommitFilter { SortBy = CommitSortStrategies.Topological | CommitSortStrategies.Time }).Select(x => x.Commit).Take(cnt))
                     {
                         AGProjectCommit commit2 = new AGProjectCommit();
 
@@ -1116,7 +1117,7 @@ namespace EW
                     {
                         Commit commitold = null;
                         //find appropriate commit id
-                        foreach (var x in repo.Commits.QueryBy(lan).Select(x => x.Commit))
+                        foreach (var x in repo.Commits.QueryBy(lan, new CommitFilter { SortBy = CommitSortStrategies.Topological | CommitSortStrategies.Time }).Select(x => x.Commit))
                         {
                             if (x.Id.ToString() == commitId)
                             {

@@ -65,10 +65,11 @@ namespace EW
         [XmlAttribute]
         public string ProjVar { get { return _ProjVar; } set { _ProjVar = Dirty(value ?? string.Empty); } }
         /// <summary>
-        /// Product version the project was saved with; a new project has the current one.
+        /// Product version the project was saved with; a new project has the current one. Setting
+        /// it does not mark the project dirty, as Load raises it in memory only.
         /// </summary>
         [XmlAttribute]
-        public string Version { get { return _Version; } set { _Version = Dirty(value ?? string.Empty); } }
+        public string Version { get { return _Version; } set { _Version = value ?? string.Empty; } }
         [XmlAttribute]
         public string Template { get { return _Template; } set { _Template = Dirty(value ?? string.Empty); } }
         [XmlAttribute]

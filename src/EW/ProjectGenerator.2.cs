@@ -359,7 +359,8 @@ namespace EW
             }
             else
             {
-                tblSql = AGPVars.QuotedName(tbl.TblName, quoteS, quoteE);
+                // A link table is queried under its name in the link database.
+                tblSql = AGPVars.QuotedName(ldb != null ? tbl.LinkTableName : tbl.TblName, quoteS, quoteE);
                 if (!string.IsNullOrEmpty(tbl.TblSchema))
                     tblSql = AGPVars.QuotedName(tbl.TblSchema, quoteS, quoteE) + "." + tblSql;
             }

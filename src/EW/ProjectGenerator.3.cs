@@ -890,10 +890,11 @@ namespace EW
             }
             // Fields left unflagged are recorded and deleted after the loop, because removing from
             // _Fields during the foreach would throw; the list holds field names despite its name.
+            // After a load failure the flags were not set, so the fields are kept.
             var pendingDeleteTable = new List<string>();
             foreach (AGPField DBFld in DBTbl._Fields)
             {
-                if (DBFld.FldSync == false)
+                if (Err == 0 && DBFld.FldSync == false)
                 {
                     AddSyncItem("D", "Field", DBTbl.TblName, DBFld.FldName, "Delete field");
                     pendingDeleteTable.Add(DBFld.FldName);

@@ -529,9 +529,10 @@ namespace EW
 
                     AGPVars.STATUS.CloseStatus();
 
-                    // The commit runs only after the file was written, and an exception from it is
-                    // caught below just like a write failure.
-                    this.CommitProject(projFile, true);
+                    // The commit runs only after the file was written and with project versioning
+                    // on, and an exception from it is caught below just like a write failure.
+                    if (this.UseProjectVersioning())
+                        this.CommitProject(projFile, true);
 
                 }
                 catch (Exception ex)

@@ -149,10 +149,13 @@ namespace EW
 		/// Deserializes the project XML into AGPVars.PROJ and returns false when the serializer
 		/// raises InvalidOperationException, which is how XmlSerializer reports malformed content.
 		/// The error details go to Project.ProjErr. The finally block closes the reader on both the
-		/// success and the error path.
+		/// success and the error path. An empty path, which is what the converter returns when it
+		/// fails, gives false.
 		/// </summary>
 		private bool LoadProject(string sProjFile)
 		{
+			if (string.IsNullOrEmpty(sProjFile))
+				return false;
 			XmlSerializer xml = new XmlSerializer(typeof(AGPProject));
 			// The loaded-properties list is rebuilt before deserializing because
 			// LoadUnknownAttribute fills it during Deserialize, so it holds only this file's
@@ -954,7 +957,7 @@ namespace EW
 			{
 				script_app = Path.Combine(common.GetInstallPath(), "node", "node_modules", sProduct, script_app);
 			}
-			string script_file = Path.Combine(AGPVars.AppDataFolder, appname, "cache", Project.ProjVar) + ".json";
+			string script_file = Path.Combine(AGPVars.AppDataFolder, appname, "cache", ScriptFileName(string.Empty, "json"));
 			string sParm2 = (common.UseGitSource() ? common.GetGitPath() : common.GetInstallPath()) + @"\node"; // directory: installpath or gitpath
 			string sParm1 = "node \"" + script_app + "\" \"" + script_file + "\"";
 

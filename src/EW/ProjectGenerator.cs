@@ -254,7 +254,7 @@ namespace EW
         /// The type stored in the settings takes priority, and the runtime type of Value is used
         /// only when the settings have none. A new entry is created with that type. An existing
         /// entry keeps its stored Type, and only its Value is rewritten after common.cData2
-        /// converts it with the type found now.
+        /// converts it with the type found now. The project is marked dirty.
         /// </summary>
         private void SetProperty(string Name, object Value) {
             AGPProject.AGProperty _Prj = this.Project.Properties.Find(p => p.Id == Name);
@@ -269,6 +269,7 @@ namespace EW
                 this.Project.Properties.Add(_Prj);
             }
             _Prj.Value = common.cData2(Value, sType);
+            AGPVars.IsDirty = true;
         }
         /// <summary>
         /// Same steps as SetProperty but against AGPVars.Properties_Loaded, a shared list kept
