@@ -8,7 +8,6 @@ using Xunit;
 
 public class GenerationTests
 {
-    // An old generator's finalizer clears the shared project, so old ones are finalized first.
 
     static string Zip(string dir, string version)
     {

@@ -238,54 +238,54 @@ namespace EW
 				{					
 					try
 					{
-						bool hasRemote = HasRemoteBranch(repo, branchName);
+					bool hasRemote = HasRemoteBranch(repo, branchName);
 
-						var remote = repo.Network.Remotes.FirstOrDefault(r => r.Name == remoteName);
-						if (remote == null)
-						{
-							repo.Network.Remotes.Add(remoteName, Project.GitRemoteUrl);
-							remote = repo.Network.Remotes.FirstOrDefault(r => r.Name == remoteName);
-						}
+					var remote = repo.Network.Remotes.FirstOrDefault(r => r.Name == remoteName);
+					if (remote == null)
+					{
+						repo.Network.Remotes.Add(remoteName, Project.GitRemoteUrl);
+						remote = repo.Network.Remotes.FirstOrDefault(r => r.Name == remoteName);
+					}
 				
-						// Checking out the branch and setting its upstream lets TrackingDetails
-						// compare it with the remote branch after the fetch.
-						Branch localBranch = Commands.Checkout(repo, branchName);
-						repo.Branches.Update(localBranch,
-							b => b.UpstreamBranch = "refs/heads/" + branchName,
-							b => b.Remote = GetGitRemoteName(Project.GitRemoteUrl));
-						string[] pushRefSpecs = new[] { "+refs/heads/" + branchName };
+					// Checking out the branch and setting its upstream lets TrackingDetails
+					// compare it with the remote branch after the fetch.
+					Branch localBranch = Commands.Checkout(repo, branchName);
+					repo.Branches.Update(localBranch,
+						b => b.UpstreamBranch = "refs/heads/" + branchName,
+						b => b.Remote = GetGitRemoteName(Project.GitRemoteUrl));
+					string[] pushRefSpecs = new[] { "+refs/heads/" + branchName };
 					
-						var fetchOptions = new FetchOptions();
-						fetchOptions.CredentialsProvider = (_url, _user, _cred) =>
+					var fetchOptions = new FetchOptions();
+					fetchOptions.CredentialsProvider = (_url, _user, _cred) =>
+						new UsernamePasswordCredentials
+						{
+							Username = Project.GitUserName,
+							Password = Project.GitPassword,
+						};
+
+					// The fetch refreshes the remote state so the ahead count below reflects the
+					// remote as it is now.
+					repo.Network.Fetch(remoteName, pushRefSpecs, fetchOptions);
+                    									
+					// AheadBy is nullable; a null value is not 0, so the push still runs when the
+					// ahead count is unknown.
+					if (localBranch.TrackingDetails.AheadBy == 0)
+					{
+						AGPVars.STATUS.CloseStatus(); 
+						return true;
+					}
+					PushOptions pushOptions = new PushOptions
+					{
+						CredentialsProvider = (_url, _user, _cred) =>
 							new UsernamePasswordCredentials
 							{
 								Username = Project.GitUserName,
 								Password = Project.GitPassword,
-							};
-
-						// The fetch refreshes the remote state so the ahead count below reflects the
-						// remote as it is now.
-						repo.Network.Fetch(remoteName, pushRefSpecs, fetchOptions);
-                    									
-						// AheadBy is nullable; a null value is not 0, so the push still runs when the
-						// ahead count is unknown.
-						if (localBranch.TrackingDetails.AheadBy == 0)
-						{
-							AGPVars.STATUS.CloseStatus(); 
-							return true;
-						}
-						PushOptions pushOptions = new PushOptions
-						{
-							CredentialsProvider = (_url, _user, _cred) =>
-								new UsernamePasswordCredentials
-								{
-									Username = Project.GitUserName,
-									Password = Project.GitPassword,
-								}
-						};
-						// The leading '+' forces the update, so the remote branch is overwritten even
-						// when the push is not a fast-forward.
-						string pushRefSpec = "+refs/heads/" + branchName;
+							}
+					};
+					// The leading '+' forces the update, so the remote branch is overwritten even
+					// when the push is not a fast-forward.
+					string pushRefSpec = "+refs/heads/" + branchName;
 						repo.Network.Push(remote, pushRefSpec, pushOptions);
 					}
 					catch (LibGit2SharpException ex)
