@@ -16,11 +16,6 @@ namespace EW
     [Serializable()]
     public class AGPField
     {
-        private static T Dirty<T>(T Value)
-        {
-            AGPVars.IsDirty = true;
-            return Value;
-        }
 
         private string _FldName = string.Empty, _FldVar = string.Empty, _FldCaption = string.Empty, _FldTypeName = string.Empty, _FldDefault = string.Empty;
         private string _FldQuoteS = string.Empty, _FldQuoteE = string.Empty, _FldHtmlTag = "TEXT", _FldTagValues = string.Empty, _FldSQL = string.Empty;
@@ -40,171 +35,171 @@ namespace EW
         /// FldCaption to its proper-case form ("order_id" gives "order_id" and "Order Id").
         /// </summary>
         [XmlAttribute]
-        public string FldName { get { return _FldName; } set { _FldName = Dirty(value ?? string.Empty); _FldVar = AGPVars.strfieldName(_FldName, string.Empty); if (_FldCaption == string.Empty) _FldCaption = common.caption(_FldName); } }
+        public string FldName { get { return _FldName; } set { _FldName = AGPVars.Dirty(value ?? string.Empty); _FldVar = AGPVars.strfieldName(_FldName, string.Empty); if (_FldCaption == string.Empty) _FldCaption = common.caption(_FldName); } }
         [XmlAttribute]
-        public string FldVar { get { return _FldVar; } set { _FldVar = Dirty(value ?? string.Empty); } }
+        public string FldVar { get { return _FldVar; } set { _FldVar = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// The field's parameter name in generated code, which is its variable name.
         /// </summary>
         [XmlIgnore]
         public string FldParm { get { return _FldVar; } }
         [XmlAttribute]
-        public string FldCaption { get { return _FldCaption; } set { _FldCaption = Dirty(value ?? string.Empty); } }
+        public string FldCaption { get { return _FldCaption; } set { _FldCaption = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Position in the table from 1; renumbered from the list order when a project loads.
         /// </summary>
         [XmlIgnore]
-        public int FldSeq { get { return _FldSeq; } set { _FldSeq = Dirty(value); } }
+        public int FldSeq { get { return _FldSeq; } set { _FldSeq = AGPVars.Dirty(value); } }
 
         // Schema attributes
         /// <summary>
         /// ADO DataTypeEnum code (3 int, 202 varchar, 135 datetime, ...; see common.GetFldTypeName).
         /// </summary>
         [XmlAttribute]
-        public int FldType { get { return _FldType; } set { _FldType = Dirty(value); } }
+        public int FldType { get { return _FldType; } set { _FldType = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public string FldTypeName { get { return _FldTypeName; } set { _FldTypeName = Dirty(value ?? string.Empty); } }
+        public string FldTypeName { get { return _FldTypeName; } set { _FldTypeName = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// The database's own type code where it matters: 247 for a MySQL ENUM, 248 for a SET, else 0.
         /// </summary>
         [XmlAttribute]
-        public int NativeDataType { get { return _NativeDataType; } set { _NativeDataType = Dirty(value); } }
+        public int NativeDataType { get { return _NativeDataType; } set { _NativeDataType = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public int FldSize { get { return _FldSize; } set { _FldSize = Dirty(value); } }
+        public int FldSize { get { return _FldSize; } set { _FldSize = AGPVars.Dirty(value); } }
         /// <summary>
         /// ADO field attribute flags (4 updatable, 8 unknown updatable, 0x20/0x40 nullable, 0x8000 key).
         /// </summary>
         [XmlAttribute]
-        public long FldAttribute { get { return _FldAttribute; } set { _FldAttribute = Dirty(value); } }
+        public long FldAttribute { get { return _FldAttribute; } set { _FldAttribute = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public bool FldIsPrimaryKey { get { return _FldIsPrimaryKey; } set { _FldIsPrimaryKey = Dirty(value); } }
+        public bool FldIsPrimaryKey { get { return _FldIsPrimaryKey; } set { _FldIsPrimaryKey = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public bool FldAutoIncrement { get { return _FldAutoIncrement; } set { _FldAutoIncrement = Dirty(value); } }
+        public bool FldAutoIncrement { get { return _FldAutoIncrement; } set { _FldAutoIncrement = AGPVars.Dirty(value); } }
         /// <summary>
         /// Required: the column is not nullable.
         /// </summary>
         [XmlAttribute]
-        public bool FldReq { get { return _FldReq; } set { _FldReq = Dirty(value); } }
+        public bool FldReq { get { return _FldReq; } set { _FldReq = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public string FldDefault { get { return _FldDefault; } set { _FldDefault = Dirty(value ?? string.Empty); } }
+        public string FldDefault { get { return _FldDefault; } set { _FldDefault = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public bool FldUniqueIdx { get { return _FldUniqueIdx; } set { _FldUniqueIdx = Dirty(value); } }
+        public bool FldUniqueIdx { get { return _FldUniqueIdx; } set { _FldUniqueIdx = AGPVars.Dirty(value); } }
         /// <summary>
         /// A zero-length string is allowed (string types).
         /// </summary>
         [XmlAttribute]
-        public bool FldZeroLen { get { return _FldZeroLen; } set { _FldZeroLen = Dirty(value); } }
+        public bool FldZeroLen { get { return _FldZeroLen; } set { _FldZeroLen = AGPVars.Dirty(value); } }
         /// <summary>
         /// Quote characters around the field's values in SQL: "'" for strings and dates, none otherwise.
         /// </summary>
         [XmlAttribute]
-        public string FldQuoteS { get { return _FldQuoteS; } set { _FldQuoteS = Dirty(value ?? string.Empty); } }
+        public string FldQuoteS { get { return _FldQuoteS; } set { _FldQuoteS = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldQuoteE { get { return _FldQuoteE; } set { _FldQuoteE = Dirty(value ?? string.Empty); } }
+        public string FldQuoteE { get { return _FldQuoteE; } set { _FldQuoteE = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// The data type can be generated (AGPVars.GetFieldType knows it).
         /// </summary>
         [XmlAttribute]
-        public bool FldSupport { get { return _FldSupport; } set { _FldSupport = Dirty(value); } }
+        public bool FldSupport { get { return _FldSupport; } set { _FldSupport = AGPVars.Dirty(value); } }
 
         // Custom fields and view sources
         /// <summary>
         /// A calculated field whose value is the SQL expression FldSQL (LoadCustomField).
         /// </summary>
         [XmlAttribute]
-        public bool FldIsCustom { get { return _FldIsCustom; } set { _FldIsCustom = Dirty(value); } }
+        public bool FldIsCustom { get { return _FldIsCustom; } set { _FldIsCustom = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public string FldSQL { get { return _FldSQL; } set { _FldSQL = Dirty(value ?? string.Empty); } }
+        public string FldSQL { get { return _FldSQL; } set { _FldSQL = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// For a custom view field (AGPTable.ParseCustomSql): the select-list expression, the
         /// source table and field it reads, and whether it was aliased.
         /// </summary>
         [XmlAttribute]
-        public string FldSourceName { get { return _FldSourceName; } set { _FldSourceName = Dirty(value ?? string.Empty); } }
+        public string FldSourceName { get { return _FldSourceName; } set { _FldSourceName = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldSourceTable { get { return _FldSourceTable; } set { _FldSourceTable = Dirty(value ?? string.Empty); } }
+        public string FldSourceTable { get { return _FldSourceTable; } set { _FldSourceTable = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldSourceField { get { return _FldSourceField; } set { _FldSourceField = Dirty(value ?? string.Empty); } }
+        public string FldSourceField { get { return _FldSourceField; } set { _FldSourceField = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public bool FldAlias { get { return _FldAlias; } set { _FldAlias = Dirty(value); } }
+        public bool FldAlias { get { return _FldAlias; } set { _FldAlias = AGPVars.Dirty(value); } }
 
         // Generation settings
         [XmlAttribute]
-        public bool FldGenerate { get { return _FldGenerate; } set { _FldGenerate = Dirty(value); } }
+        public bool FldGenerate { get { return _FldGenerate; } set { _FldGenerate = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public bool FldAdd { get { return _FldAdd; } set { _FldAdd = Dirty(value); } }
+        public bool FldAdd { get { return _FldAdd; } set { _FldAdd = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public bool FldAddOpt { get { return _FldAddOpt; } set { _FldAddOpt = Dirty(value); } }
+        public bool FldAddOpt { get { return _FldAddOpt; } set { _FldAddOpt = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public bool FldMultiUpdate { get { return _FldMultiUpdate; } set { _FldMultiUpdate = Dirty(value); } }
+        public bool FldMultiUpdate { get { return _FldMultiUpdate; } set { _FldMultiUpdate = AGPVars.Dirty(value); } }
         /// <summary>
         /// Edit control: TEXT, TEXTAREA, CHECKBOX, FILE, NO (not entered), ...
         /// </summary>
         [XmlAttribute]
-        public string FldHtmlTag { get { return _FldHtmlTag; } set { _FldHtmlTag = Dirty(value ?? string.Empty); } }
+        public string FldHtmlTag { get { return _FldHtmlTag; } set { _FldHtmlTag = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Option values as value,caption pairs separated by "|", e.g. "Y,Yes|N,No".
         /// </summary>
         [XmlAttribute]
-        public string FldTagValues { get { return _FldTagValues; } set { _FldTagValues = Dirty(value ?? string.Empty); } }
+        public string FldTagValues { get { return _FldTagValues; } set { _FldTagValues = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public int FldTagMaxLength { get { return _FldTagMaxLength; } set { _FldTagMaxLength = Dirty(value); } }
+        public int FldTagMaxLength { get { return _FldTagMaxLength; } set { _FldTagMaxLength = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public string FldSrchOpr { get { return _FldSrchOpr; } set { _FldSrchOpr = Dirty(value ?? string.Empty); } }
+        public string FldSrchOpr { get { return _FldSrchOpr; } set { _FldSrchOpr = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldSrchOpr2 { get { return _FldSrchOpr2; } set { _FldSrchOpr2 = Dirty(value ?? string.Empty); } }
+        public string FldSrchOpr2 { get { return _FldSrchOpr2; } set { _FldSrchOpr2 = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Lookup: the table, its link field, display fields and order-by field.
         /// </summary>
         [XmlAttribute]
-        public string FldTagLnkTbl { get { return _FldTagLnkTbl; } set { _FldTagLnkTbl = Dirty(value ?? string.Empty); } }
+        public string FldTagLnkTbl { get { return _FldTagLnkTbl; } set { _FldTagLnkTbl = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldTagLnkFld { get { return _FldTagLnkFld; } set { _FldTagLnkFld = Dirty(value ?? string.Empty); } }
+        public string FldTagLnkFld { get { return _FldTagLnkFld; } set { _FldTagLnkFld = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldTagLnkDisplay { get { return _FldTagLnkDisplay; } set { _FldTagLnkDisplay = Dirty(value ?? string.Empty); } }
+        public string FldTagLnkDisplay { get { return _FldTagLnkDisplay; } set { _FldTagLnkDisplay = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldTagLnkDisp2 { get { return _FldTagLnkDisp2; } set { _FldTagLnkDisp2 = Dirty(value ?? string.Empty); } }
+        public string FldTagLnkDisp2 { get { return _FldTagLnkDisp2; } set { _FldTagLnkDisp2 = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldTagLnkDisp3 { get { return _FldTagLnkDisp3; } set { _FldTagLnkDisp3 = Dirty(value ?? string.Empty); } }
+        public string FldTagLnkDisp3 { get { return _FldTagLnkDisp3; } set { _FldTagLnkDisp3 = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldTagLnkDisp4 { get { return _FldTagLnkDisp4; } set { _FldTagLnkDisp4 = Dirty(value ?? string.Empty); } }
+        public string FldTagLnkDisp4 { get { return _FldTagLnkDisp4; } set { _FldTagLnkDisp4 = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldTagLnkOrderBy { get { return _FldTagLnkOrderBy; } set { _FldTagLnkOrderBy = Dirty(value ?? string.Empty); } }
+        public string FldTagLnkOrderBy { get { return _FldTagLnkOrderBy; } set { _FldTagLnkOrderBy = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Lookup filtered by a parent field, in four slots ("", 1, 2, 3): the parent field, the
         /// lookup table's filter field and the parent's table (empty for this table).
         /// </summary>
         [XmlAttribute]
-        public string FldParentSelect { get { return _FldParentSelect; } set { _FldParentSelect = Dirty(value ?? string.Empty); } }
+        public string FldParentSelect { get { return _FldParentSelect; } set { _FldParentSelect = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldParentSelect1 { get { return _FldParentSelect1; } set { _FldParentSelect1 = Dirty(value ?? string.Empty); } }
+        public string FldParentSelect1 { get { return _FldParentSelect1; } set { _FldParentSelect1 = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldParentSelect2 { get { return _FldParentSelect2; } set { _FldParentSelect2 = Dirty(value ?? string.Empty); } }
+        public string FldParentSelect2 { get { return _FldParentSelect2; } set { _FldParentSelect2 = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldParentSelect3 { get { return _FldParentSelect3; } set { _FldParentSelect3 = Dirty(value ?? string.Empty); } }
+        public string FldParentSelect3 { get { return _FldParentSelect3; } set { _FldParentSelect3 = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldSelectFilterFld { get { return _FldSelectFilterFld; } set { _FldSelectFilterFld = Dirty(value ?? string.Empty); } }
+        public string FldSelectFilterFld { get { return _FldSelectFilterFld; } set { _FldSelectFilterFld = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldSelectFilterFld1 { get { return _FldSelectFilterFld1; } set { _FldSelectFilterFld1 = Dirty(value ?? string.Empty); } }
+        public string FldSelectFilterFld1 { get { return _FldSelectFilterFld1; } set { _FldSelectFilterFld1 = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldSelectFilterFld2 { get { return _FldSelectFilterFld2; } set { _FldSelectFilterFld2 = Dirty(value ?? string.Empty); } }
+        public string FldSelectFilterFld2 { get { return _FldSelectFilterFld2; } set { _FldSelectFilterFld2 = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldSelectFilterFld3 { get { return _FldSelectFilterFld3; } set { _FldSelectFilterFld3 = Dirty(value ?? string.Empty); } }
+        public string FldSelectFilterFld3 { get { return _FldSelectFilterFld3; } set { _FldSelectFilterFld3 = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldParentSelectTbl { get { return _FldParentSelectTbl; } set { _FldParentSelectTbl = Dirty(value ?? string.Empty); } }
+        public string FldParentSelectTbl { get { return _FldParentSelectTbl; } set { _FldParentSelectTbl = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldParentSelectTbl1 { get { return _FldParentSelectTbl1; } set { _FldParentSelectTbl1 = Dirty(value ?? string.Empty); } }
+        public string FldParentSelectTbl1 { get { return _FldParentSelectTbl1; } set { _FldParentSelectTbl1 = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldParentSelectTbl2 { get { return _FldParentSelectTbl2; } set { _FldParentSelectTbl2 = Dirty(value ?? string.Empty); } }
+        public string FldParentSelectTbl2 { get { return _FldParentSelectTbl2; } set { _FldParentSelectTbl2 = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldParentSelectTbl3 { get { return _FldParentSelectTbl3; } set { _FldParentSelectTbl3 = Dirty(value ?? string.Empty); } }
+        public string FldParentSelectTbl3 { get { return _FldParentSelectTbl3; } set { _FldParentSelectTbl3 = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Custom view and edit template extensions (their XML file names).
         /// </summary>
         [XmlAttribute]
-        public string FldViewTemplate { get { return _FldViewTemplate; } set { _FldViewTemplate = Dirty(value ?? string.Empty); } }
+        public string FldViewTemplate { get { return _FldViewTemplate; } set { _FldViewTemplate = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string FldEditTemplate { get { return _FldEditTemplate; } set { _FldEditTemplate = Dirty(value ?? string.Empty); } }
+        public string FldEditTemplate { get { return _FldEditTemplate; } set { _FldEditTemplate = AGPVars.Dirty(value ?? string.Empty); } }
 
         // Sync state (one pass, not saved)
         [XmlIgnore]

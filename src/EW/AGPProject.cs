@@ -27,11 +27,6 @@ namespace EW
             Language = new AGPLanguage(this);
         }
 
-        private static T Dirty<T>(T Value)
-        {
-            AGPVars.IsDirty = true;
-            return Value;
-        }
 
         /// <summary>
         /// A named setting with no property of its own, e.g. AppName. Type is String, Boolean
@@ -56,14 +51,14 @@ namespace EW
         private int _PagerStyle = 2;
 
         [XmlAttribute]
-        public string ProjID { get { return _ProjID; } set { _ProjID = Dirty(value ?? string.Empty); } }
+        public string ProjID { get { return _ProjID; } set { _ProjID = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Setting the name also sets ProjVar to its variable form ("My App" gives "My_App").
         /// </summary>
         [XmlAttribute]
-        public string ProjName { get { return _ProjName; } set { _ProjName = Dirty(value ?? string.Empty); _ProjVar = AGPVars.strfieldName(_ProjName, string.Empty); } }
+        public string ProjName { get { return _ProjName; } set { _ProjName = AGPVars.Dirty(value ?? string.Empty); _ProjVar = AGPVars.strfieldName(_ProjName, string.Empty); } }
         [XmlAttribute]
-        public string ProjVar { get { return _ProjVar; } set { _ProjVar = Dirty(value ?? string.Empty); } }
+        public string ProjVar { get { return _ProjVar; } set { _ProjVar = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Product version the project was saved with; a new project has the current one. Setting
         /// it does not mark the project dirty, as Load raises it in memory only.
@@ -71,72 +66,72 @@ namespace EW
         [XmlAttribute]
         public string Version { get { return _Version; } set { _Version = value ?? string.Empty; } }
         [XmlAttribute]
-        public string Template { get { return _Template; } set { _Template = Dirty(value ?? string.Empty); } }
+        public string Template { get { return _Template; } set { _Template = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string Destination { get { return _Destination; } set { _Destination = Dirty(value ?? string.Empty); } }
+        public string Destination { get { return _Destination; } set { _Destination = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string AppRootFolder { get { return _AppRootFolder; } set { _AppRootFolder = Dirty(value ?? string.Empty); } }
+        public string AppRootFolder { get { return _AppRootFolder; } set { _AppRootFolder = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string UserFileFolder { get { return _UserFileFolder; } set { _UserFileFolder = Dirty(value ?? string.Empty); } }
+        public string UserFileFolder { get { return _UserFileFolder; } set { _UserFileFolder = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string XMLEncoding { get { return _XMLEncoding; } set { _XMLEncoding = Dirty(value ?? string.Empty); } }
+        public string XMLEncoding { get { return _XMLEncoding; } set { _XMLEncoding = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Output file naming: "prefix", "infix" or other, with OutputNameExt as the added text.
         /// </summary>
         [XmlAttribute]
-        public string OutputNameType { get { return _OutputNameType; } set { _OutputNameType = Dirty(value ?? string.Empty); } }
+        public string OutputNameType { get { return _OutputNameType; } set { _OutputNameType = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string OutputNameExt { get { return _OutputNameExt; } set { _OutputNameExt = Dirty(value ?? string.Empty); } }
+        public string OutputNameExt { get { return _OutputNameExt; } set { _OutputNameExt = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public bool OutputNameLCase { get { return _OutputNameLCase; } set { _OutputNameLCase = Dirty(value); } }
+        public bool OutputNameLCase { get { return _OutputNameLCase; } set { _OutputNameLCase = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public bool MultiLanguage { get { return _MultiLanguage; } set { _MultiLanguage = Dirty(value); } }
+        public bool MultiLanguage { get { return _MultiLanguage; } set { _MultiLanguage = AGPVars.Dirty(value); } }
         /// <summary>
         /// Comma-separated language file names used when MultiLanguage is on.
         /// </summary>
         [XmlAttribute]
-        public string LanguageFiles { get { return _LanguageFiles; } set { _LanguageFiles = Dirty(value ?? string.Empty); } }
+        public string LanguageFiles { get { return _LanguageFiles; } set { _LanguageFiles = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string DefaultLanguageFile { get { return _DefaultLanguageFile; } set { _DefaultLanguageFile = Dirty(value ?? string.Empty); } }
+        public string DefaultLanguageFile { get { return _DefaultLanguageFile; } set { _DefaultLanguageFile = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Id of the default language file, set by GenCheck.
         /// </summary>
         [XmlAttribute]
-        public string DefaultLanguage { get { return _DefaultLanguage; } set { _DefaultLanguage = Dirty(value ?? string.Empty); } }
+        public string DefaultLanguage { get { return _DefaultLanguage; } set { _DefaultLanguage = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public bool AutoSync { get { return _AutoSync; } set { _AutoSync = Dirty(value); } }
+        public bool AutoSync { get { return _AutoSync; } set { _AutoSync = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public bool AutoBrowse { get { return _AutoBrowse; } set { _AutoBrowse = Dirty(value); } }
+        public bool AutoBrowse { get { return _AutoBrowse; } set { _AutoBrowse = AGPVars.Dirty(value); } }
         /// <summary>
         /// Tables are read without fields at first and loaded one by one (LoadTable).
         /// </summary>
         [XmlAttribute]
-        public bool DynamicLoadDB { get { return _DynamicLoadDB; } set { _DynamicLoadDB = Dirty(value); } }
+        public bool DynamicLoadDB { get { return _DynamicLoadDB; } set { _DynamicLoadDB = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public bool RemoteData { get { return _RemoteData; } set { _RemoteData = Dirty(value); } }
+        public bool RemoteData { get { return _RemoteData; } set { _RemoteData = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public int PagerStyle { get { return _PagerStyle; } set { _PagerStyle = Dirty(value); } }
+        public int PagerStyle { get { return _PagerStyle; } set { _PagerStyle = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public string SecTbl { get { return _SecTbl; } set { _SecTbl = Dirty(value ?? string.Empty); } }
+        public string SecTbl { get { return _SecTbl; } set { _SecTbl = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string SecLoginIDFld { get { return _SecLoginIDFld; } set { _SecLoginIDFld = Dirty(value ?? string.Empty); } }
+        public string SecLoginIDFld { get { return _SecLoginIDFld; } set { _SecLoginIDFld = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string SecPasswdFld { get { return _SecPasswdFld; } set { _SecPasswdFld = Dirty(value ?? string.Empty); } }
+        public string SecPasswdFld { get { return _SecPasswdFld; } set { _SecPasswdFld = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string SecEmailFld { get { return _SecEmailFld; } set { _SecEmailFld = Dirty(value ?? string.Empty); } }
+        public string SecEmailFld { get { return _SecEmailFld; } set { _SecEmailFld = AGPVars.Dirty(value ?? string.Empty); } }
 
         /// <summary>
         /// Team remote (http or https) and its credentials, in plain text in memory. The file holds
         /// them encrypted with the team key when one is set (the *_Serialized forms).
         /// </summary>
         [XmlIgnore]
-        public string GitRemoteUrl { get { return _GitRemoteUrl; } set { _GitRemoteUrl = Dirty(value ?? string.Empty); } }
+        public string GitRemoteUrl { get { return _GitRemoteUrl; } set { _GitRemoteUrl = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlIgnore]
         [JsonIgnore]
-        public string GitUserName { get { return _GitUserName; } set { _GitUserName = Dirty(value ?? string.Empty); } }
+        public string GitUserName { get { return _GitUserName; } set { _GitUserName = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlIgnore]
         [JsonIgnore]
-        public string GitPassword { get { return _GitPassword; } set { _GitPassword = Dirty(value ?? string.Empty); } }
+        public string GitPassword { get { return _GitPassword; } set { _GitPassword = AGPVars.Dirty(value ?? string.Empty); } }
         [JsonIgnore]
         [XmlAttribute("GitRemoteUrl")]
         public string GitRemoteUrl_Serialized { get { return common.EncryptField(GitRemoteUrl); } set { GitRemoteUrl = common.DecryptField(value); } }

@@ -19,11 +19,6 @@ namespace EW
     [Serializable()]
     public class AGPTable
     {
-        private static T Dirty<T>(T Value)
-        {
-            AGPVars.IsDirty = true;
-            return Value;
-        }
 
         private string _TblName = string.Empty, _TblVar = string.Empty, _TblCaption = string.Empty, _TblType = string.Empty, _TblSchema = string.Empty;
         private string _TblKey = string.Empty, _TblCustomSQL = string.Empty, _TblSQL = string.Empty, _TblCustomError = string.Empty, _TblReportType = string.Empty;
@@ -37,41 +32,41 @@ namespace EW
         /// TblCaption to its proper-case form ("order_items" gives "order_items" and "Order Items").
         /// </summary>
         [XmlAttribute]
-        public string TblName { get { return _TblName; } set { _TblName = Dirty(value ?? string.Empty); _TblVar = AGPVars.strfieldName(_TblName, string.Empty); if (_TblCaption == string.Empty) _TblCaption = common.caption(_TblName); } }
+        public string TblName { get { return _TblName; } set { _TblName = AGPVars.Dirty(value ?? string.Empty); _TblVar = AGPVars.strfieldName(_TblName, string.Empty); if (_TblCaption == string.Empty) _TblCaption = common.caption(_TblName); } }
         [XmlAttribute]
-        public string TblVar { get { return _TblVar; } set { _TblVar = Dirty(value ?? string.Empty); } }
+        public string TblVar { get { return _TblVar; } set { _TblVar = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string TblCaption { get { return _TblCaption; } set { _TblCaption = Dirty(value ?? string.Empty); } }
+        public string TblCaption { get { return _TblCaption; } set { _TblCaption = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Position in the database from 1 (see AGPDatabase); renumbered when a project loads.
         /// </summary>
         [XmlIgnore]
-        public int TblSeq { get { return _TblSeq; } set { _TblSeq = Dirty(value); } }
+        public int TblSeq { get { return _TblSeq; } set { _TblSeq = AGPVars.Dirty(value); } }
         /// <summary>
         /// TABLE, VIEW, CUSTOMVIEW, LINKTABLE or REPORT.
         /// </summary>
         [XmlAttribute]
-        public string TblType { get { return _TblType; } set { _TblType = Dirty(value ?? string.Empty); } }
+        public string TblType { get { return _TblType; } set { _TblType = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string TblSchema { get { return _TblSchema; } set { _TblSchema = Dirty(value ?? string.Empty); } }
+        public string TblSchema { get { return _TblSchema; } set { _TblSchema = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Primary key field names separated by CRLF, e.g. "id\r\ncode".
         /// </summary>
         [XmlAttribute]
-        public string TblKey { get { return _TblKey; } set { _TblKey = Dirty(value ?? string.Empty); } }
+        public string TblKey { get { return _TblKey; } set { _TblKey = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public bool TblUpdatable { get { return _TblUpdatable; } set { _TblUpdatable = Dirty(value); } }
+        public bool TblUpdatable { get { return _TblUpdatable; } set { _TblUpdatable = AGPVars.Dirty(value); } }
         /// <summary>
         /// The fields have been read from the database (dynamic loading registers tables without
         /// them). Worked out again from the fields when a project loads.
         /// </summary>
         [XmlIgnore]
-        public bool TblLoaded { get { return _TblLoaded; } set { _TblLoaded = Dirty(value); } }
+        public bool TblLoaded { get { return _TblLoaded; } set { _TblLoaded = AGPVars.Dirty(value); } }
         /// <summary>
         /// Generate this table; the field behind it is set directly when a load should not count as a change.
         /// </summary>
         [XmlAttribute]
-        public bool TblGen { get { return _TblGen; } set { _TblGen = Dirty(value); } }
+        public bool TblGen { get { return _TblGen; } set { _TblGen = AGPVars.Dirty(value); } }
         [XmlIgnore]
         [JsonIgnore]
         public bool _TblGen = true;
@@ -79,55 +74,55 @@ namespace EW
         /// The table has a list page (its menu item is generated with it).
         /// </summary>
         [XmlAttribute]
-        public bool TblList { get { return _TblList; } set { _TblList = Dirty(value); } }
+        public bool TblList { get { return _TblList; } set { _TblList = AGPVars.Dirty(value); } }
         [XmlAttribute]
-        public string TblFilter { get { return _TblFilter; } set { _TblFilter = Dirty(value ?? string.Empty); } }
+        public string TblFilter { get { return _TblFilter; } set { _TblFilter = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string TblUserIDFld { get { return _TblUserIDFld; } set { _TblUserIDFld = Dirty(value ?? string.Empty); } }
+        public string TblUserIDFld { get { return _TblUserIDFld; } set { _TblUserIDFld = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// The SELECT of a custom view (or, briefly, of a view whose field sources are traced).
         /// </summary>
         [XmlAttribute]
-        public string TblCustomSQL { get { return _TblCustomSQL; } set { _TblCustomSQL = Dirty(value ?? string.Empty); } }
+        public string TblCustomSQL { get { return _TblCustomSQL; } set { _TblCustomSQL = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string TblSQL { get { return _TblSQL; } set { _TblSQL = Dirty(value ?? string.Empty); } }
+        public string TblSQL { get { return _TblSQL; } set { _TblSQL = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Why the last sync of a custom view, link table or report failed; empty when it worked.
         /// </summary>
         [XmlAttribute]
-        public string TblCustomError { get { return _TblCustomError; } set { _TblCustomError = Dirty(value ?? string.Empty); } }
+        public string TblCustomError { get { return _TblCustomError; } set { _TblCustomError = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// A report's type ("custom" for one not built from a source table) and source table.
         /// </summary>
         [XmlAttribute]
-        public string TblReportType { get { return _TblReportType; } set { _TblReportType = Dirty(value ?? string.Empty); } }
+        public string TblReportType { get { return _TblReportType; } set { _TblReportType = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string TblRptSrc { get { return _TblRptSrc; } set { _TblRptSrc = Dirty(value ?? string.Empty); } }
+        public string TblRptSrc { get { return _TblRptSrc; } set { _TblRptSrc = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public bool IncludeFiles { get { return _IncludeFiles; } set { _IncludeFiles = Dirty(value); } }
+        public bool IncludeFiles { get { return _IncludeFiles; } set { _IncludeFiles = AGPVars.Dirty(value); } }
         /// <summary>
         /// A link table's database id, its name there and its type there (TABLE or VIEW).
         /// </summary>
         [XmlAttribute]
-        public string LinkDBID { get { return _LinkDBID; } set { _LinkDBID = Dirty(value ?? string.Empty); } }
+        public string LinkDBID { get { return _LinkDBID; } set { _LinkDBID = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string LinkTableName { get { return _LinkTableName; } set { _LinkTableName = Dirty(value ?? string.Empty); } }
+        public string LinkTableName { get { return _LinkTableName; } set { _LinkTableName = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string LinkTableType { get { return _LinkTableType; } set { _LinkTableType = Dirty(value ?? string.Empty); } }
+        public string LinkTableType { get { return _LinkTableType; } set { _LinkTableType = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Saved on/off flags of the table's generation list, e.g. "list=1,edit=0".
         /// </summary>
         [XmlAttribute]
-        public string TblGenList { get { return _TblGenList; } set { _TblGenList = Dirty(value ?? string.Empty); } }
+        public string TblGenList { get { return _TblGenList; } set { _TblGenList = AGPVars.Dirty(value ?? string.Empty); } }
         /// <summary>
         /// Comma-separated units generated even when the table itself is not (e.g. "table_ts,info").
         /// </summary>
         [XmlAttribute]
-        public string TblSysGenUnits { get { return _TblSysGenUnits; } set { _TblSysGenUnits = Dirty(value ?? string.Empty); } }
+        public string TblSysGenUnits { get { return _TblSysGenUnits; } set { _TblSysGenUnits = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string TblSysGenOption { get { return _TblSysGenOption; } set { _TblSysGenOption = Dirty(value ?? string.Empty); } }
+        public string TblSysGenOption { get { return _TblSysGenOption; } set { _TblSysGenOption = AGPVars.Dirty(value ?? string.Empty); } }
         [XmlAttribute]
-        public string TblUserGenOption { get { return _TblUserGenOption; } set { _TblUserGenOption = Dirty(value ?? string.Empty); } }
+        public string TblUserGenOption { get { return _TblUserGenOption; } set { _TblUserGenOption = AGPVars.Dirty(value ?? string.Empty); } }
 
         // Generation and sync state (memory only)
         [XmlIgnore]

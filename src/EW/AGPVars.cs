@@ -59,6 +59,12 @@ namespace EW
 
         // Flags and run state
         public static bool IsDirty = false;
+        /// <summary>Marks the project changed and passes the value on; the model's setters use it.</summary>
+        internal static T Dirty<T>(T Value)
+        {
+            IsDirty = true;
+            return Value;
+        }
         public static bool p_bKeep = false;
         public static bool p_UserKeep = false;
         public static bool GenAllFiles = false;
