@@ -21,7 +21,7 @@ namespace EW
 
         [XmlIgnore]
         [JsonIgnore]
-        public AGPMenus Menus { get { return new AGPMenus(this); } }
+        public AGPMenus Menus { get { return new AGPMenus(); } }
 
         [XmlIgnore]
         [JsonIgnore]
@@ -96,26 +96,10 @@ namespace EW
     }
 
     /// <summary>
-    /// The project's menu items seen as a collection (ProjectGenerator.MenuList).
+    /// Kept as the type of ProjectGenerator.MenuList; the items are in AGPProject._Menus.
     /// </summary>
     public class AGPMenus
     {
-        private readonly AGPProject m_Project;
-
-        public AGPMenus(AGPProject Project)
-        {
-            m_Project = Project;
-        }
-
-        public int Count { get { return m_Project.MenuCount; } }
-
-        /// <summary>
-        /// 1-based, as AGPProject.MenuItem.
-        /// </summary>
-        public AGPMenu Item(int Index)
-        {
-            return m_Project.MenuItem(Index);
-        }
     }
 
     /// <summary>

@@ -533,8 +533,6 @@ namespace EW
             m_Project = Project;
         }
 
-        public int Count { get { return m_Project.LinkDBs.Count; } }
-
         public bool DBExist(string DBID)
         {
             return m_Project.LinkDBExist(DBID);
@@ -616,9 +614,5 @@ namespace EW
         public string Message { get; set; } = string.Empty;
         public string Version { get; set; } = string.Empty;
         public DateTimeOffset _CommitDate { get; set; }
-        /// <summary>
-        /// The commit time in local time.
-        /// </summary>
-        public DateTime CommitDate { get { return _CommitDate.LocalDateTime; } }
     }
 }

@@ -99,7 +99,7 @@ namespace pridario
         public string TableType(int Index) => Tables()[Index][1];
 
         /// <summary>Tables and views of the database, or only the one named (exact name), each with its fields.</summary>
-        public object GetTable(string ATableName = "")
+        public object GetTable(string ATableName)
         {
             Error = string.Empty;
             var result = new ewSQLTables();
@@ -157,7 +157,7 @@ namespace pridario
                     {
                         int type = AdoType(natives[i]);
                         f = new ewSQLField { NativeType = natives[i], Type = type, Size = Int(row, "ColumnSize"),
-                            Precision = type == 131 ? Int(row, "NumericPrecision") : 0, Scale = type == 131 ? Int(row, "NumericScale") : 0 };
+                            Precision = type == 131 ? Int(row, "NumericPrecision") : 0 };
                     }
                     f.Name = Str(row, "ColumnName");
                     f.PrimaryKey = Bool(row, "IsKey");
@@ -200,8 +200,8 @@ namespace pridario
             {
                 string native = r.IsDBNull(1) ? string.Empty : r.GetString(1);
                 int type = AdoType(native);
-                Match m = Regex.Match(native, @"\(\s*(\d+)\s*(?:,\s*(\d+)\s*)?\)");
-                int n1 = m.Success ? int.Parse(m.Groups[1].Value) : 0, n2 = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0;
+                Match m = Regex.Match(native, @"\(\s*(\d+)\s*(?:,\s*\d+\s*)?\)");
+                int n1 = m.Success ? int.Parse(m.Groups[1].Value) : 0;
                 string def = r.IsDBNull(3) ? string.Empty : Convert.ToString(r.GetValue(3));
                 if (def.Length > 1 && def.StartsWith("'") && def.EndsWith("'")) def = def.Substring(1, def.Length - 2).Replace("''", "'");
                 list.Add(new ewSQLField
@@ -211,7 +211,6 @@ namespace pridario
                     Type = type,
                     Size = type == 131 ? 0 : n1,
                     Precision = type == 131 ? n1 : 0,
-                    Scale = type == 131 ? n2 : 0,
                     PrimaryKey = Convert.ToInt32(r.GetValue(4)) > 0,
                     Unique = unique.Contains(r.GetString(0)),
                     Nullable = Convert.ToInt32(r.GetValue(2)) == 0 && Convert.ToInt32(r.GetValue(4)) == 0,
@@ -252,13 +251,13 @@ namespace pridario
             }
         }
 
-        private const string MyCols = "SELECT TABLE_NAME, COLUMN_NAME, COLUMN_TYPE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, NUMERIC_SCALE, " +
+        private const string MyCols = "SELECT TABLE_NAME, COLUMN_NAME, COLUMN_TYPE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, " +
             "COLUMN_KEY, EXTRA, IS_NULLABLE, COLUMN_DEFAULT FROM information_schema.COLUMNS WHERE ";
 
         /// <summary>A field from a row of MyCols.</summary>
         private static ewSQLField MyField(DbDataReader r)
         {
-            string def = r.IsDBNull(9) ? null : r.GetString(9);
+            string def = r.IsDBNull(8) ? null : r.GetString(8);
             if (def == "NULL") def = null; // MariaDB writes literals as SQL: NULL, 'text'
             else if (def != null && def.Length > 1 && def.StartsWith("'") && def.EndsWith("'")) def = def.Substring(1, def.Length - 2).Replace("''", "'");
             return new ewSQLField
@@ -268,11 +267,10 @@ namespace pridario
                 Type = AdoType(r.GetString(2)),
                 Size = r.IsDBNull(3) ? 0 : (int)Math.Min(Convert.ToInt64(r.GetValue(3)), int.MaxValue),
                 Precision = r.IsDBNull(4) ? 0 : Convert.ToInt32(r.GetValue(4)),
-                Scale = r.IsDBNull(5) ? 0 : Convert.ToInt32(r.GetValue(5)),
-                PrimaryKey = r.GetString(6) == "PRI",
-                Unique = r.GetString(6) == "UNI",
-                AutoIncrement = r.GetString(7).ToLowerInvariant().Contains("auto_increment"),
-                Nullable = r.GetString(8) == "YES",
+                PrimaryKey = r.GetString(5) == "PRI",
+                Unique = r.GetString(5) == "UNI",
+                AutoIncrement = r.GetString(6).ToLowerInvariant().Contains("auto_increment"),
+                Nullable = r.GetString(7) == "YES",
                 DefaultValue = def ?? string.Empty
             };
         }

@@ -38,7 +38,6 @@ namespace pridario
         public string NativeType { get; internal set; } = string.Empty;
         public int Size { get; internal set; }
         public int Precision { get; internal set; }
-        public int Scale { get; internal set; }
         public bool PrimaryKey { get; internal set; }
         public bool AutoIncrement { get; internal set; }
         public bool Nullable { get; internal set; }

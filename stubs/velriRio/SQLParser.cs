@@ -47,7 +47,7 @@ namespace velriRio
         /// Parses ASQL (AType is not used) and returns false when it is not a SELECT statement or
         /// has an unclosed quote, comment or parenthesis.
         /// </summary>
-        public bool ParseSQL(string ASQL, int AType = 0)
+        public bool ParseSQL(string ASQL, int AType)
         {
             columns.Clear();
             tables.Clear();

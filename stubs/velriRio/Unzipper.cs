@@ -10,7 +10,6 @@ namespace velriRio
 {
     public enum enumOverwriteModes
     {
-        omNever,
         omAlways
     }
 
@@ -22,7 +21,8 @@ namespace velriRio
         public bool RetainAttributes { get; set; }
         /// <summary>Recreates the entries' folders; when false every file goes straight into DestDir.</summary>
         public bool RecreateDirs { get; set; } = true;
-        public enumOverwriteModes OverwriteMode { get; set; } = enumOverwriteModes.omNever;
+        /// <summary>Existing files are always overwritten.</summary>
+        public enumOverwriteModes OverwriteMode { get; set; }
 
         /// <summary>
         /// Extracts ZipName into DestDir and returns the number of files written; errors from the
@@ -45,8 +45,6 @@ namespace velriRio
                         continue;
                     }
                     string target = Path.Combine(dest, RecreateDirs ? name : Path.GetFileName(name));
-                    if (File.Exists(target) && OverwriteMode != enumOverwriteModes.omAlways)
-                        continue;
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     if (File.Exists(target))
                         File.SetAttributes(target, FileAttributes.Normal);
