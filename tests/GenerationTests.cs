@@ -40,11 +40,11 @@ public class GenerationTests
     public void GenCheckCountsFilesAndFillsTheList()
     {
         var gen = Ready(TestEnv.Dir("gc"));
-        // the test run stops counting after the first table: list, two language files, app
-        Assert.Equal(4, gen.GenCheck());
+        // the test run stops counting after the first table: list, two language files, locale, app
+        Assert.Equal(5, gen.GenCheck());
         Assert.Equal("", gen.Project.ProjErr);
         var items = gen.Project.ControlList.Items.Select(i => i.ItemId + "=" + i.ItemFn).ToList();
-        Assert.Equal(new[] { "@db=shop.db", "@lang_english.xml=english.xml", "@lang_en-US.json=en-US.json", "app=app.js" }, items);
+        Assert.Equal(new[] { "@db=shop.db", "@lang_english.xml=english.xml", "@lang_en-US.json=en-US.json", "@@locale_en-US=en-US.json", "app=app.js" }, items);
         Assert.Equal("customerslist.html", gen.Project.DB.TableItem("customers").ControlList.Item("list").ItemFn);
         Assert.Equal("orderslist.html", gen.Project.DB.TableItem("orders").ControlList.Item("list").ItemFn);
         Assert.Equal("{ \"en-US\": { \"file\": \"english.json\", \"description\": \"English\" } }", gen.Project.LanguageJson);
@@ -70,6 +70,19 @@ public class GenerationTests
         Assert.NotNull(js["__tables"]["orders"]["fields"]["customer_id"]);
         Assert.Contains("<table id=\"orders\">", File.ReadAllText(Path.Combine(lang, "english.xml")));
         Assert.True(File.Exists(Path.Combine(dir, "out", "shop.db")));
+    }
+
+    [Fact]
+    public void GenScriptWritesTheLocaleWithItsOverrides()
+    {
+        string dir = TestEnv.Dir("loc");
+        var gen = Ready(dir);
+        Assert.True(gen.SaveLocale("en-US", "{\"currency_symbol\":\"CHF\"}"));
+        gen.GenCheck();
+        gen.GenScript();
+        var js = JObject.Parse(File.ReadAllText(Path.Combine(dir, "out", "locale", "en-US.json")));
+        Assert.Equal("CHF", (string)js["currency_symbol"]);
+        Assert.Equal("y/MM/dd", (string)js["date_format"]);
     }
 
     [Fact]

@@ -633,7 +633,7 @@ namespace EW
         }
         
         /// <summary>
-        /// Returns only the number of language files created. The project file, settings and
+        /// Returns only the number of language and locale files created. The project file, settings and
         /// user-file sections do not add to the count.
         /// </summary>
         int GenMisc(bool testrun)
@@ -694,6 +694,12 @@ namespace EW
                         if (CreateLangFile("@lang_" + lngLower, "Creating language file " + lngLower + "...", "Create language file", AGPVars.LanguageFolder + "\\" + doubleFileName, serverLocalization, lngLower, testrun, Project.MultiLanguage, true))
                             created++;
                     }
+                }
+
+                foreach (string localeId in langIds)
+                {
+                    if (CreateLocaleFile(localeId, testrun))
+                        created++;
                 }
             }
             #endregion
