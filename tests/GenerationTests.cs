@@ -9,26 +9,26 @@ using Xunit;
 public class GenerationTests
 {
 
-    static string Zip(string dir, string version)
+    static string Zip(string dir, string version, string controls = "")
     {
         string src = Path.Combine(dir, "tpl");
         Directory.CreateDirectory(src);
         foreach (string f in Directory.GetFiles(Path.Combine(TestEnv.Root, "stubs", "template")))
             File.Copy(f, Path.Combine(src, Path.GetFileName(f)));
         string ctl = Path.Combine(src, "control.xml");
-        File.WriteAllText(ctl, File.ReadAllText(ctl).Replace("<version>2024.1<", "<version>" + version + "<"));
+        File.WriteAllText(ctl, File.ReadAllText(ctl).Replace("<version>2024.1<", "<version>" + version + "<").Replace("</template>", controls + "</template>"));
         string zip = Path.Combine(dir, "t" + Path.GetFileName(dir).Split('-')[1] + ".zip");
         ZipFile.CreateFromDirectory(src, zip);
         return zip;
     }
 
-    static ProjectGenerator Ready(string dir, bool api = true, string version = "2024.1")
+    static ProjectGenerator Ready(string dir, bool api = true, string version = "2024.1", string controls = "")
     {
         TestEnv.SetReg("Settings\\Project", "DefaultLanguageFile", "english.xml");
         TestEnv.SetReg("Settings\\General", "LanguageTableAttributes", "TblCaption");
         TestEnv.SetReg("Settings\\General", "LanguageFieldAttributes", "FldCaption");
         var gen = TestEnv.LoadShop(dir);
-        gen.Project.Template = Zip(dir, version);
+        gen.Project.Template = Zip(dir, version, controls);
         gen.Project.Destination = Path.Combine(dir, "out");
         gen.Project.ProjName = "ShopApp";
         if (api)
@@ -54,8 +54,9 @@ public class GenerationTests
     public void GenScriptWritesJsonLanguageFilesAndDatabase()
     {
         string dir = TestEnv.Dir("gs");
-        var gen = Ready(dir);
+        var gen = Ready(dir, controls: "<control id=\"cp\" type=\"copy\" ifiles=\"list.html,app.js\" ofolderid=\"_views\" />");
         gen.Project.DB.TableItem("orders").TblCaption = "Orders placed";
+        gen.Project.DB.TableItem("orders").FieldItem("note").FldCaption = "";
         Assert.True(gen.GenCheck() > 0);
         string json = gen.GenScript();
         Assert.Equal("", gen.Project.ProjErr);
@@ -68,8 +69,27 @@ public class GenerationTests
         Assert.Equal("Orders placed", (string)js["__tables"]["orders"]["caption"]);
         Assert.NotNull(js["__tables"]["customers"]["fields"]["email"]);
         Assert.NotNull(js["__tables"]["orders"]["fields"]["customer_id"]);
+        Assert.DoesNotContain(", }", File.ReadAllText(Path.Combine(lang, "en-US.json")));
+        Assert.True(File.Exists(Path.Combine(dir, "out", "views", "app.js")));
         Assert.Contains("<table id=\"orders\">", File.ReadAllText(Path.Combine(lang, "english.xml")));
         Assert.True(File.Exists(Path.Combine(dir, "out", "shop.db")));
+    }
+
+    [Fact]
+    public void GenCheckFromGitSourceRecordsTheLastCommit()
+    {
+        string dir = TestEnv.Dir("gitsrc"), src = Path.Combine(dir, "src");
+        var gen = Ready(dir);
+        string name = Path.GetFileNameWithoutExtension(gen.Project.Template);
+        Directory.CreateDirectory(Path.Combine(src, "template"));
+        Directory.Move(Path.Combine(dir, "tpl"), Path.Combine(src, "template", name));
+        GitTests.Git(src, "init", "-q");
+        GitTests.Git(src, "add", ".");
+        GitTests.Git(src, "commit", "-qm", "template");
+        TestEnv.SetReg("Settings\\General", "GitPath", src);
+        try { Assert.True(gen.GenCheck() > 0, gen.ProjErr); }
+        finally { TestEnv.SetReg("Settings\\General", "GitPath", ""); }
+        Assert.StartsWith("commit ", File.ReadAllText(Path.Combine(TestEnv.Work, "appdata", name, "cache", "gitlog.txt")).TrimStart('\uFEFF'));
     }
 
     [Fact]

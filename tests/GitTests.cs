@@ -14,7 +14,7 @@ public class GitTests : IDisposable
         TestEnv.SetReg("Settings\\General", "MaxProjectBackupCount", "");
     }
 
-    static string Git(string dir, params string[] args)
+    internal static string Git(string dir, params string[] args)
     {
         var psi = new ProcessStartInfo("git", "-c user.name=Mate -c user.email=mate@example.com " + string.Join(" ", args))
             { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
@@ -82,6 +82,7 @@ public class GitTests : IDisposable
         Assert.Equal("", gen.ProjErr);
         Assert.Equal(2, gen.GetProjectCommits(amp, 0));
         Assert.Equal("", gen.ProjErr);
+        File.AppendAllText(Directory.GetFiles(AGPVars.BackupFolder, Path.GetFileName(amp), SearchOption.AllDirectories).Single(), "local");
         Assert.True(gen.ResetProjectToCommit(amp, gen.Project._ProjectCommits[1].CommitId), gen.ProjErr);
         Assert.DoesNotContain("SecondName", File.ReadAllText(amp));
     }

@@ -30,9 +30,10 @@ public class LinkDbTests
         gen.SyncLinkTable("crm_contacts");
         Assert.Equal(("id,fullname,phone,upname,city", "Tel"), (Names(t), t.FieldItem("phone").FldCaption));
 
-        string crm2 = TestEnv.Sqlite(Path.Combine(dir, "crm2.db"), Contacts);
+        string crm2 = TestEnv.Sqlite(Path.Combine(dir, "crm2.db"), Contacts.Replace("phone VARCHAR(20)", "phone BOOLEAN"));
         Assert.True(Sync(gen, crm2), gen.ProjErr);
         Assert.Equal((crm2, "id,fullname,phone,upname", "Tel"), (gen.Project.LinkDBItem("crm").DBPhyPath, Names(t), t.FieldItem("phone").FldCaption));
+        Assert.Equal("CHECKBOX", t.FieldItem("phone").FldHtmlTag);
         File.Delete(crm2);
         Assert.False(Sync(gen, crm2));
         Assert.StartsWith("Database (crm): Load link database crm2.db(SQLITE) failed.", t.TblCustomError);

@@ -63,6 +63,12 @@ public class ProjectModelTests
         Assert.Empty(md.Relations);
         Assert.True(gen.DeleteMasterDetail("customers", "orders"));
         Assert.Equal(1, Assert.Single(gen.Project.MasterDetails).Seq);
+
+        gen.AddMasterDetail("customers", "orders");
+        gen.AddMasterDetailRelation("customers", "orders", "id", "gone");
+        gen.AddMasterDetail("customers", "none");
+        gen.SynchronizeDB(false);
+        Assert.Equal("orders", Assert.Single(gen.Project.MasterDetails).MasterTable);
     }
 
     [Fact]

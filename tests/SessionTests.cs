@@ -19,4 +19,14 @@ public class SessionTests
         Assert.Equal("Defaulted", gen.GetV("ProjName"));
         TestEnv.SetReg("Settings\\Project", "ProjName", "");
     }
+
+    [Fact]
+    public void AnOlderGeneratorFinalizedLeavesTheLiveProject()
+    {
+        ((Action)(() => new ProjectGenerator()))();
+        var gen = TestEnv.NewGen();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.NotNull(gen.Project);
+    }
 }

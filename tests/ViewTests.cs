@@ -51,6 +51,9 @@ public class ViewTests
         Assert.True(gen.ChangeCustomViewToView("cv", "order_names"));
         Assert.Same(cv, T(gen, "order_names"));
         Assert.Equal(("VIEW", "", "Customer"), (cv.TblType, cv.TblCustomSQL, cust.FldCaption));
+
+        gen.LoadCustomView("Customers", "SELECT nope FROM customers", false);
+        Assert.Contains(gen.Project.DB._Tables, t => t.TblName.ToLower() == "customers" && t.FieldCount == 4);
     }
 
     [Fact]
@@ -64,7 +67,7 @@ public class ViewTests
         Assert.True(gen.ChangeCustomField("orders", "twice", "note"), gen.ProjErr);
         Assert.Equal(("note", 203, "TEXTAREA"), (f.FldSQL, f.FldType, f.FldHtmlTag));
         Assert.False(gen.ChangeCustomField("orders", "twice", "nope"));
-        Assert.Equal(203, f.FldType);
+        Assert.Equal((203, "note"), (f.FldType, f.FldSQL));
         Assert.False(gen.LoadCustomField("orders", "bad", "nope + 1") || orders.FieldExist("bad"));
         Assert.False(gen.UnloadCustomField("orders", "note"));
         Assert.Equal("Field 'note' is not a custom field.", gen.ProjErr);

@@ -87,6 +87,9 @@ namespace EW
                 AGPVars.ExtensionRootFolder = common.CombinePath(common.GetGitPath(), "template");
 
                 AGPVars.TemplateFolder = common.CombinePath(AGPVars.TemplateRootFolder, templateName);
+
+                // The last commit is recorded in the template's cache folder.
+                sGitCache = common.CombinePath(Project.GenCache.CacheFolder, "gitlog.txt");
             }
             else
             {
@@ -1111,7 +1114,7 @@ namespace EW
                     if (commitId?.ToLower() == "head")
                     {
                         //checkout index head to working directory
-                        Commands.Checkout(repo, branch);
+                        Commands.Checkout(repo, branch, options);
                     }
                     else
                     {
@@ -1135,7 +1138,7 @@ namespace EW
 
                         // Checking out the commit updates the working copy, so tempfile now has
                         // that commit's content.
-                        Commands.Checkout(repo, commitold);
+                        Commands.Checkout(repo, commitold, options);
                     }
 
                     //copy file to project proj folder
@@ -1144,7 +1147,7 @@ namespace EW
                     // After an older commit is restored, the branch is checked out again so the
                     // working copy goes back to the branch.
                     if (commitId?.ToLower() != "head")
-                        Commands.Checkout(repo, branch);
+                        Commands.Checkout(repo, branch, options);
 
                     AGPVars.STATUS.CloseStatus();
                     return true;

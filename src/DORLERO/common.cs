@@ -261,7 +261,7 @@ namespace EW
         // Format date/time for SQL
         internal static string ConvertDateTime(DateTime dt)
         {
-            return dt.ToString();
+            return dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
         // Left zero padding for number
@@ -587,7 +587,9 @@ namespace EW
                 objRegKey = objRegKey.OpenSubKey(sSection);
                 if (objRegKey == null)
                     return string.Empty;
-                object data = objRegKey.GetValue(sKey, string.Empty);
+                object data;
+                using (objRegKey)
+                    data = objRegKey.GetValue(sKey, string.Empty);
                 string value = data != null ? data.ToString() : string.Empty;
                 // Process meta values
                 return System.Text.RegularExpressions.Regex.Replace(value, "%AppFolder%", AGPVars.AppDataFolder, System.Text.RegularExpressions.RegexOptions.IgnoreCase);

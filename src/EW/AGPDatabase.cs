@@ -1244,24 +1244,25 @@ namespace EW
                 {
                     // AddTable selects an existing table of that name, so a new view can overwrite
                     // an existing table's columns and type. A null or empty name returns 1.
+                    bool bNewTable = string.IsNullOrEmpty(TableExistWithDifferentCase(sTableName));
                     if (AddTable(sTableName)) 
                     { 
                         AGPTable curTable = TableItem(sTableName);
-                        // Marked loaded before the view query; on failure the table is removed
-                        // anyway.
+                        // Marked loaded before the view query; on failure a table added here is
+                        // removed again, while a table that existed before is kept.
                         curTable.TblLoaded = true;
                         object pTable = db.GetView(sTableName, sSQL);
                         AGPVars.PROJ.ProjErr = db.Error;
                         if (!string.IsNullOrEmpty(AGPVars.PROJ.ProjErr))
                         {
-                            DeleteTable(sTableName);
+                            if (bNewTable) DeleteTable(sTableName);
                             return 1;
                         }
                         // Status 2 means the SQL produced two columns with the same name. ProjErr
                         // then carries the message set by ewCheckDuplicate.
                         if (ewCheckDuplicate(pTable) > 0)
                         {
-                            DeleteTable(sTableName);
+                            if (bNewTable) DeleteTable(sTableName);
                             return 2;
                         }
                         // The SQL is stored only after both checks pass, and the type is set after

@@ -59,6 +59,7 @@ namespace EW
         private List<string> FileCacheList = new List<string>();
         private List<AGPExtension> exts = new List<AGPExtension>();
         private string template = string.Empty, destination = string.Empty;
+        private static int nGenerators = 0;
 
         public ProjectGenerator()
         {
@@ -156,17 +157,19 @@ namespace EW
             // PROJ is assigned before LoadDefault runs, while EWSQL and EWPROG are created only
             // after it returns.
             AGPVars.PROJ = new AGPProject();
+            System.Threading.Interlocked.Increment(ref nGenerators);
             LoadDefault();
             AGPVars.EWSQL = new ewSQL();
             AGPVars.EWPROG = new Progress();
         }
         /// <summary>
         /// Runs only when the garbage collector finalizes this instance, at a time the code does
-        /// not control. It clears the shared AGPVars.PROJ no matter which generator created it.
+        /// not control. It clears the shared AGPVars.PROJ once no other generator is left.
         /// </summary>
         ~ProjectGenerator()
         {
-            AGPVars.PROJ = null;
+            if (System.Threading.Interlocked.Decrement(ref nGenerators) == 0)
+                AGPVars.PROJ = null;
         }
 
         /// <summary>

@@ -375,9 +375,10 @@ namespace EW
             // row-limiting clause below.
             tblSql = "SELECT " + sSQL + " AS " + AGPVars.QuotedName(sFieldName, quoteS, quoteE) + " FROM " + tblSql;
 
-            // The clause is picked by the main project database's type. WHERE 0=1 returns no rows
-            // but still describes the columns; SQLite gets LIMIT 1 instead.
-            if (Project.DB.DBType?.ToUpperInvariant() == "SQLITE")
+            // The clause is picked by the type of the database the probe runs on, the link
+            // database for a link table. WHERE 0=1 returns no rows but still describes the
+            // columns; SQLite gets LIMIT 1 instead.
+            if ((ldb != null ? ldb.DBType : Project.DB.DBType)?.ToUpperInvariant() == "SQLITE")
                 tblSql += " LIMIT 1";
             else
                 tblSql += " WHERE 0=1";
@@ -510,9 +511,9 @@ namespace EW
 
             //test for wrapped sql
             string strsql = "(" + sSQL + ")";
-            fld.FldSQL = strsql;
             if(LoadCustomFieldAttr(fld, sTableName, sFieldName, strsql))
             {
+                fld.FldSQL = strsql;
                 fld.LoadFldDefault();
                 Project.ProjErr = string.Empty;
                 Project.DB.SetTableItem(tbl.TblName);

@@ -81,11 +81,12 @@ namespace EW
                             // file: "C" for change, "A" for add, "D" for delete.
                             AddSyncItem("C", "Field", Tbl.TblName, Fld.FldName, Fld.FldSyncMessage, "", "");
                             Fld.FldSync = true;
+                            int saveFieldType = Fld.FldType;
                             CopyFieldSchema(FldSchema, ref Fld, false);
                             // Type defaults are reloaded only when AGPVars.GetFieldType gives
-                            // different results for the schema type and the field's type;
+                            // different results for the schema type and the field's old type;
                             // otherwise the field's current settings are kept.
-                            if (AGPVars.GetFieldType(FldSchema.FldType) != AGPVars.GetFieldType(Fld.FldType))
+                            if (AGPVars.GetFieldType(FldSchema.FldType) != AGPVars.GetFieldType(saveFieldType))
                                 Fld.LoadFldDataTypeDefault();
                         }
                     }
@@ -349,7 +350,7 @@ namespace EW
         /// </summary>
         private void SyncMasterDetails()
         {
-            var Deletes = new Dictionary<string, string>();
+            var Deletes = new List<KeyValuePair<string, string>>();
 
             foreach (AGPMasterDetail MasterDetail in Project.MasterDetails)
             {
@@ -371,11 +372,9 @@ namespace EW
                 }
                 if (!bExist)
                 {
-                    // Deletes is keyed by master table, so only the first broken pair per master
-                    // is recorded. If Orders→Items and Orders→Payments are both broken, only
-                    // (Orders, Items) is passed to DeleteMasterDetail in this call.
-                    if (!Deletes.ContainsKey(MasterDetail.MasterTable))
-                        Deletes.Add(MasterDetail.MasterTable, MasterDetail.DetailTable);
+                    // Every broken pair is recorded: if Orders→Items and Orders→Payments are both
+                    // broken, both are passed to DeleteMasterDetail.
+                    Deletes.Add(new KeyValuePair<string, string>(MasterDetail.MasterTable, MasterDetail.DetailTable));
                 }
             }
 
@@ -451,9 +450,8 @@ namespace EW
                 
                 // StreamWriter(string) creates or overwrites the file and writes UTF-8 without a
                 // byte order mark.
-                TextWriter Writer = new StreamWriter(jsonFile);
-                Writer.Write(jsonData);
-                Writer.Close();
+                using (TextWriter Writer = new StreamWriter(jsonFile))
+                    Writer.Write(jsonData);
             }
             catch (Exception ex)
             {
@@ -507,9 +505,12 @@ namespace EW
                     count = 10;
 
                 // When the backup fails, the method returns before the project file is opened for
-                // writing, so the existing file is not replaced.
+                // writing, so the existing file is not replaced; the templates are set up again.
                 if (!this.BackupProject(projFile, AGPVars.BackupFolder, count))
+                {
+                    SetupViewEditTemplates();
                     return;
+                }
 
                 XmlSerializer Serializer = new XmlSerializer(typeof(AGPProject));
                 try
@@ -523,9 +524,8 @@ namespace EW
                     // adding its default xsi and xsd declarations to the root element.
                     ns.Add(string.Empty, string.Empty);
                     
-                    TextWriter Writer = new StreamWriter(projFile);
-                    Serializer.Serialize(Writer, this.Project, ns);
-                    Writer.Close();
+                    using (TextWriter Writer = new StreamWriter(projFile))
+                        Serializer.Serialize(Writer, this.Project, ns);
 
                     AGPVars.STATUS.CloseStatus();
 
@@ -578,9 +578,8 @@ namespace EW
                 XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
                 ns.Add(string.Empty, string.Empty);
 
-                TextWriter Writer = new StreamWriter(FileName);
-                Serializer.Serialize(Writer, lp, ns);
-                Writer.Close();
+                using (TextWriter Writer = new StreamWriter(FileName))
+                    Serializer.Serialize(Writer, lp, ns);
 
                 return true;
             }
@@ -645,8 +644,8 @@ namespace EW
         //------------ Helper Methods ----------------------------
         private void SaveDataToFile(string sFile, string sData, bool bAscii)
         {
-            // Any existing file is deleted, then the data is written. All exceptions are
-            // swallowed, so the caller cannot tell whether the file was written.
+            // Any existing file is deleted, then the data is written. A failure is left in
+            // ProjErr.
             try
             {
                 if (File.Exists(sFile))
@@ -671,9 +670,9 @@ namespace EW
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Do nothing
+                Project.ProjErr = ex.Message;
             }
         }
 

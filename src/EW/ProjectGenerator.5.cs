@@ -314,6 +314,7 @@ namespace EW
 						}
 					}
 				}
+				subkey1.Close();
 			}
 			sUserfile = common.LoadRegValue("HKCU", common.reg_Section_Settings_General, "UserCode");
 			Project.AutoSync = true;
@@ -396,6 +397,8 @@ namespace EW
 				{
 					CopySectionFromLocalMachine(sSectionKey + "\\" + name);
 				}
+				subkey.Close();
+				subkey2.Close();
 
 			}
 			catch (Exception)
@@ -712,8 +715,8 @@ namespace EW
 					string ctrlfile = common.CombinePath(path2, "control.xml");
 					if (Project.LoadControls(ctrlfile, ref Project.Controls, ref Project.ControlFileMetaData, false))
 					{
-						Project.Template = System.IO.Path.Combine(common.GetFilePath(Project.Template), ext.Template);
-						Project.Destination = GetServerPath(Project.Destination, ext);
+						Project.Template = System.IO.Path.Combine(common.GetFilePath(this.template), ext.Template);
+						Project.Destination = GetServerPath(this.destination, ext);
 						// generate in its own cache folder
 						string extKey = common.GetFileNameWithoutExtension(ext.XmlFile);
 						string sCacheFolder = Project.GenCache.CacheFolder;

@@ -59,7 +59,7 @@ namespace EW
                         {
                             // With a function name, each string from ContentString becomes its own
                             // statement, e.g. two pieces give two "ewOut += ...;" lines. Without
-                            // one, the text is assigned to sOut rather than appended.
+                            // one, the text itself is appended to sOut.
                             if (!string.IsNullOrEmpty(sFunc))
                             {
                                 List<string> l = AGPVars.ContentString(sTextLine, sAppendMode);
@@ -67,7 +67,7 @@ namespace EW
                                     sOut += ewOut + " += " + c + ";\r\n";
                             }
                             else
-                                sOut = sTextLine;
+                                sOut += sTextLine;
                         }
                         break;
                     // Script blocks are copied through verbatim, each followed by CRLF.
@@ -684,7 +684,7 @@ namespace EW
                     string templateFile = common.CombinePath(AGPVars.CurrentFolder, template.Trim());
                     if (File.Exists(templateFile))
                     {
-                        int iStatus = CheckFileCache(Ctrl.CtrlID + Ctrl.CtrlTagExt, template, AGPVars.CurrentFolder, Dt);
+                        int iStatus = CheckFileCache(Ctrl.CtrlID + Ctrl.CtrlTagExt, template.Trim(), AGPVars.CurrentFolder, Dt);
                         if (iStatus != 0)
                         {
                             Ctrl.CtrlGen = true;
@@ -891,12 +891,12 @@ namespace EW
                 foreach (string sIncludeFile in included)
                 {
                     // A file that includes itself is skipped. Includes are resolved against the
-                    // same sFolder and are marked after being checked, so a later control with the
-                    // same id will not recheck them.
+                    // same sFolder and are marked before being checked, so files that include
+                    // each other and a later control with the same id will not recheck them.
                     if (sIncludeFile != sFile && FileCacheList.Find(s => s == (sID + "|" + sIncludeFile)) == null)
                     {
-                        iStatus = CheckFileCache(sID, sIncludeFile, sFolder, Dt);
                         FileCacheList.Add(sID + "|" + sIncludeFile);
+                        iStatus = CheckFileCache(sID, sIncludeFile, sFolder, Dt);
                         if (iStatus != 0)
                         {
                             return iStatus;

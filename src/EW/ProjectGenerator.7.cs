@@ -782,7 +782,7 @@ namespace EW
 
                                 if (genItem)
                                 {
-                                    string outFile = OutDSN(GetFolder(c.CtrlOFolderID, c.CtrlOFolder), file, testrun);
+                                    string outFile = OutDSN(GetFolder(c.CtrlOFolderID, c.CtrlOFolder), ctrlFile, testrun);
                                     string outName = common.GetFileName(outFile);
 
                                     // Queues a generateFile call for the Node.js script. String

@@ -112,7 +112,7 @@ namespace EW
                                 {
                                     PropertyInfo pi = AGPVars.PROJ.GetType().GetProperty(phr);
                                     if (pi != null)
-                                        phrasevalue = pi.GetValue(AGPVars.PROJ, null).ToString();
+                                        phrasevalue = pi.GetValue(AGPVars.PROJ, null)?.ToString();
                                 }
                                 if (!String.IsNullOrEmpty(phrasevalue))
                                 {
@@ -148,7 +148,7 @@ namespace EW
                                     {
                                         PropertyInfo pi = m.GetType().GetProperty(phr);
                                         if (pi != null)
-                                            phrasevalue = pi.GetValue(m, null).ToString();
+                                            phrasevalue = pi.GetValue(m, null)?.ToString();
                                     }
                                     if (!String.IsNullOrEmpty(phrasevalue))
                                     {
@@ -465,7 +465,6 @@ namespace EW
                         foreach (XmlNode node2 in nodesF)
                         {
                             string fieldVar = common.GetNodeAtt(node2, "id");
-                            j++;
                             XmlNodeList subnodes = node2.SelectNodes("phrase");
                             string fields = string.Empty;
                             foreach (XmlNode subnode in subnodes)
@@ -495,7 +494,7 @@ namespace EW
                                 }
                             }
                             if (!String.IsNullOrEmpty(fields))
-                                objStream.Add("\"" + AGPVars.JsEncode2(fieldVar) + "\": {" + fields + "}" + (j < nodesF.Count ? ", " : string.Empty));
+                                objStream.Add((j++ > 0 ? ", " : string.Empty) + "\"" + AGPVars.JsEncode2(fieldVar) + "\": {" + fields + "}");
                         }
                         objStream.Add("}");
                         objStream.Add("}" + (i < nodes.Count ? "," : string.Empty) + "\r\n");

@@ -744,7 +744,8 @@ namespace EW {
 
 		/// <summary>
 		/// Walks the copy-type controls whose condition holds and whose list entry, keyed by
-		/// control id, is enabled, and returns how many there are. A test run only counts them.
+		/// control id plus tag, is enabled, and returns how many there are. A test run only counts
+		/// them; a real run copies the input files listed.
 		/// </summary>
 		int CopySource(bool testrun, int totalcnt = 0) {
 			int ret = 0;
@@ -754,8 +755,8 @@ namespace EW {
 					continue;
 				bool bCond = CheckCond(Ctrl.CtrlCond);
 				if (bCond) {
-					if (Project.ControlList.ItemExist(Ctrl.CtrlID)) // Check item from ControlList
-						bCond = Project.ControlList.Item(Ctrl.CtrlID).ItemGen;
+					if (Project.ControlList.ItemExist(CtrlItemId(Ctrl))) // Check item from ControlList
+						bCond = Project.ControlList.Item(CtrlItemId(Ctrl)).ItemGen;
 				}
 				if (!bCond)
 					continue;
@@ -800,8 +801,8 @@ namespace EW {
 								destFolder = GetFolder(Ctrl.CtrlOFolderID, Ctrl.CtrlOFolder);
 								string outfile2 = OutDSN(destFolder, outfile, testrun);
 								// The resolved destination path is recorded on the list entry.
-								if (Project.ControlList.ItemExist(Ctrl.CtrlID)) // Save dest file name
-									Project.ControlList.Item(Ctrl.CtrlID).ItemDest = outfile2;
+								if (Project.ControlList.ItemExist(CtrlItemId(Ctrl))) // Save dest file name
+									Project.ControlList.Item(CtrlItemId(Ctrl)).ItemDest = outfile2;
 								bool bOverwrite = Ctrl.CtrlOverwrite;
 								if (OutputFile(outfile2, bOverwrite, false, testrun)) {
 									if (AGPVars.STATUS.StatusIsCancelled())
@@ -810,8 +811,9 @@ namespace EW {
 										if (File.Exists(outfile2)) {
 											File.Delete(outfile2);
 										}
+										File.Copy(infile, outfile2);
 									} catch (Exception ex) {
-										AGPVars.STATUS.SendMessage("Delete file " + sFile + " failed:" + ex.Message + "\r\n", true);
+										AGPVars.STATUS.SendMessage("Copy file " + sFile + " failed:" + ex.Message + "\r\n", true);
 									}
 								}
 							}
@@ -919,7 +921,8 @@ namespace EW {
 						file.Delete();
 					foreach (System.IO.DirectoryInfo subDirectory in di.GetDirectories()) {
 						DeleteFolder(subDirectory.FullName);
-						subDirectory.Delete(true);
+						if (Directory.Exists(subDirectory.FullName))
+							subDirectory.Delete(true);
 					}
 					Directory.Delete(Folder);
 				} catch {}

@@ -288,7 +288,7 @@ namespace EW
 					string pushRefSpec = "+refs/heads/" + branchName;
 						repo.Network.Push(remote, pushRefSpec, pushOptions);
 					}
-					catch (LibGit2SharpException ex)
+					catch (Exception ex)
 					{
 						Project.ProjErr = "Error in repository '" + repoName + "': " + ex.Message;
 						AGPVars.STATUS.CloseStatus(); 
