@@ -2,7 +2,7 @@
  * The database check on opening a project (CheckDB, SynchronizeDB) and the helpers the sync and
  * copy passes share. The schema is read into Project.DBSchema, a fresh AGPDatabase loaded with the
  * project's own connection settings, and compared with or synced into Project.DB by the passes
- * in ProjectGenerator.3.cs and .4.cs.
+ * in ProjectGenerator.SyncSchema.cs and ProjectGenerator.SaveLoad.cs.
  */
 using System;
 using System.Collections.Generic;
