@@ -34,14 +34,14 @@ namespace EW
             }
 
             //save linktables position
-            List<AGPLinkTable> tbles = new List<AGPLinkTable>();
+            List<AGPLinkTable> linkTables = new List<AGPLinkTable>();
             // Records each current link table of this database as a remote name / project name
             // pair, so SyncLinkTables can reload it under the same project name.
             foreach(AGPTable tbl in Project.DB._Tables)
             {
                 if(tbl.TblType== "LINKTABLE" && tbl.LinkDBID == sDbID)
                 {
-                    tbles.Add(new AGPLinkTable
+                    linkTables.Add(new AGPLinkTable
                     {
                         TableName = tbl.LinkTableName,
                         ProjectTableName = tbl.TblName
@@ -78,7 +78,7 @@ namespace EW
 
             // The new settings travel in ldb; the saved pairs tell SyncLinkTables which tables to
             // reload and under which names.
-            SyncLinkTables(sDbID, tbles, true, ldb);
+            SyncLinkTables(sDbID, linkTables, true, ldb);
             ldb = null;
 
             if (string.IsNullOrEmpty(Project.ProjErrDb))

@@ -265,7 +265,7 @@ namespace EW
                             // The extension's template file path is resolved relative to the
                             // extension's own folder.
                             extTemplate = common.CombinePath(extension.Folder, extTemplate);
-                                string extnmae = extension.Name;
+                                string extName = extension.Name;
                                 string extensionFile = string.Empty;
 
                                 // In git mode the extension folder in the working copy is used
@@ -280,11 +280,11 @@ namespace EW
                                 // Extension cache entries are keyed by extension name. The folder
                                 // is refreshed only when CheckCache reports a change (nUpdated >
                                 // 0).
-                                int nUpdated = CheckCache("extension", extnmae, extTemplate);
+                                int nUpdated = CheckCache("extension", extName, extTemplate);
 
                             AGPVars.STATUS.DispStatus("Preparing extension cache folder '" + common.GetFileNameWithoutExtension(extension.XmlFile) + "'...");
 
-                                    extTemplateFolder = GetTemplateFolder(extTemplate, extnmae, true, true, (nUpdated > 0), bGitSource);
+                                    extTemplateFolder = GetTemplateFolder(extTemplate, extName, true, true, (nUpdated > 0), bGitSource);
                                     extensionFile = common.CombinePath(extension.Folder, extension.XmlFile);
                             }
 
@@ -292,14 +292,14 @@ namespace EW
                                 {
                                     // The extension name is put in front of whatever ProjErr
                                     // already holds, so the underlying reason is kept.
-                                    Project.ProjErr = "Get extension (" + extnmae + ") folder failed. " + Project.ProjErr;
+                                    Project.ProjErr = "Get extension (" + extName + ") folder failed. " + Project.ProjErr;
                                     AGPVars.STATUS.CloseStatus();
                                     return 0;
                                 }
 
                                 if (!File.Exists(extensionFile))
                                 {
-                                    Project.ProjErr = "Get file '" + extensionFile + "' for extension '" + extnmae + "' failed. " + Project.ProjErr;
+                                    Project.ProjErr = "Get file '" + extensionFile + "' for extension '" + extName + "' failed. " + Project.ProjErr;
                                     AGPVars.STATUS.CloseStatus();
                                     return 0;
                                 }
@@ -308,7 +308,7 @@ namespace EW
                                 // the user chooses whether to remove it. For any other code
                                 // oDlgResult stays Yes, so the extension is removed from the cache
                                 // and queued for deletion without a prompt.
-                                if (!MergeExtension(extensionFile, extnmae))
+                                if (!MergeExtension(extensionFile, extName))
                             {
                                 extension.Enabled = false;
 
@@ -319,7 +319,7 @@ namespace EW
                                     // The cached extension folder is deleted only outside git
                                     // mode, because in git mode that folder is the working copy
                                     // itself.
-                                    oDlgResult = MessageBox.Show("Incompatible version of extension. The version of template is " + Project.ControlFileMetaData["version"] + " but the version of the extension \"" + extnmae + "\" is " + Project.ExtControlFileMetaData["version"] + ". Do you want to remove the extension from your project?", AGPVars.ProductDispName, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
+                                    oDlgResult = MessageBox.Show("Incompatible version of extension. The version of template is " + Project.ControlFileMetaData["version"] + " but the version of the extension \"" + extName + "\" is " + Project.ExtControlFileMetaData["version"] + ". Do you want to remove the extension from your project?", AGPVars.ProductDispName, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                                         if (oDlgResult == DialogResult.Yes && !bGitSource)
                                             DeleteFolder(extTemplateFolder);
                                 }
@@ -328,8 +328,8 @@ namespace EW
                                 {
                                     //extension with wrong version
                                     //remove from cache
-                                    Project.GenCache.DeleteCache("extension", extnmae);
-                                    removeExtension.Add(extnmae);
+                                    Project.GenCache.DeleteCache("extension", extName);
+                                    removeExtension.Add(extName);
                                 }
                                 // pass is cleared so that the cache is not updated for an
                                 // extension that failed to merge; it is checked again on the next
@@ -341,7 +341,7 @@ namespace EW
                                 // Only extensions that merged cleanly get their cache entry
                                 // written.
                                 if (pass)
-                                    WriteCache("extension", extnmae, extTemplate);
+                                    WriteCache("extension", extName, extTemplate);
 
                             }
 
@@ -955,14 +955,14 @@ namespace EW
                 string stem2 = common.GetFileExtension(projFile);
                 string pre = GetGitRelPath(projFile);
                 string stem = stem1 + "." + stem2;
-                // lan is the project file path relative to the repository, with forward slashes,
+                // relPath is the project file path relative to the repository, with forward slashes,
                 // as QueryBy expects. With a remote URL the file is taken to sit at the repository
                 // root.
-                string lan = pre + "/" + stem;
+                string relPath = pre + "/" + stem;
 
                 if (!string.IsNullOrEmpty(Project.GitRemoteUrl))
                 {
-                    lan = stem;
+                    relPath = stem;
                 }
 
                 //relative git path commits to folder level app project resides
@@ -979,7 +979,7 @@ namespace EW
                 if (IsSubDir(path2repo, path2proj))
                 {
                     pre = path2proj.Substring(common.IncludeTrailingDelimiter(path2repo).Length);
-                    lan = pre + "/" + stem;
+                    relPath = pre + "/" + stem;
                 }
 
 
@@ -995,10 +995,10 @@ namespace EW
                 using (var repo = new Repository(path2repo))
                 {
                     Project._ProjectCommits.Clear();
-                    // QueryBy(lan) follows the history of that one file, and Take(cnt) limits the
+                    // QueryBy(relPath) follows the history of that one file, and Take(cnt) limits the
                     // number of commits read. The topological order keeps each commit before its
                     // parents when they share the same second.
-                    foreach (var x in repo.Commits.QueryBy(lan, new CommitFilter { SortBy = CommitSortStrategies.Topological | CommitSortStrategies.Time }).Select(x => x.Commit).Take(cnt))
+                    foreach (var x in repo.Commits.QueryBy(relPath, new CommitFilter { SortBy = CommitSortStrategies.Topological | CommitSortStrategies.Time }).Select(x => x.Commit).Take(cnt))
                     {
                         AGProjectCommit commit2 = new AGProjectCommit();
 
@@ -1077,16 +1077,16 @@ namespace EW
                 string path2rep = GetRepoFolder(projFile, true);
                 string stem = stem1 + "." + stem2;
                 string pre = GetGitRelPath(projFile);
-                string lan = pre + "/" + stem;
+                string relPath = pre + "/" + stem;
 
                 if (!string.IsNullOrEmpty(Project.GitRemoteUrl))
                 {
-                    lan = stem;
+                    relPath = stem;
                 }
 
                 // tempfile is the project file inside the working copy; after the checkout it
                 // holds the requested version, which is copied over projFile.
-                string tempfile = common.CombinePath(path2rep, lan);
+                string tempfile = common.CombinePath(path2rep, relPath);
 
                 bool bHasCommitId = false;
                 //is a checkout command
@@ -1120,7 +1120,7 @@ namespace EW
                     {
                         Commit commitold = null;
                         //find appropriate commit id
-                        foreach (var x in repo.Commits.QueryBy(lan, new CommitFilter { SortBy = CommitSortStrategies.Topological | CommitSortStrategies.Time }).Select(x => x.Commit))
+                        foreach (var x in repo.Commits.QueryBy(relPath, new CommitFilter { SortBy = CommitSortStrategies.Topological | CommitSortStrategies.Time }).Select(x => x.Commit))
                         {
                             if (x.Id.ToString() == commitId)
                             {

@@ -688,12 +688,12 @@ namespace EW
 
 			// Tables are visited by their 1-based sequence. Tables with TblSysGenUnits get a table
 			// script even when TblGen is false, but only TblGen tables get field scripts.
-			for (int iYr = 1; iYr <= Project.DB.TableCount; iYr++)
+			for (int iTbl = 1; iTbl <= Project.DB.TableCount; iTbl++)
 			{
-				AGPTable aTable = Project.DB.TableSeq(iYr);
+				AGPTable aTable = Project.DB.TableSeq(iTbl);
 				if (aTable.TblGen || !string.IsNullOrEmpty(aTable.TblSysGenUnits))
 				{
-					Project.DB.SetTableSeq(iYr);
+					Project.DB.SetTableSeq(iTbl);
 					LoadTableVariables(aTable);
 					GenCount += GenTableScript(aTable, testrun);
 
@@ -709,15 +709,15 @@ namespace EW
 				}
 				if (aTable.TblGen)
 				{
-					for (int iMo = 1; iMo <= aTable.FieldCount; iMo++)
+					for (int iFld = 1; iFld <= aTable.FieldCount; iFld++)
 					{
-						AGPField aField = aTable.FieldSeq(iMo);
+						AGPField aField = aTable.FieldSeq(iFld);
 						
 						if (aField.FldGenerate)
 						{
 							// The current table and field are set before each field script.
-							Project.DB.SetTableSeq(iYr);
-							aTable.SetFieldSeq(iMo);
+							Project.DB.SetTableSeq(iTbl);
+							aTable.SetFieldSeq(iFld);
 							GenCount += GenFieldScript(aField, testrun);
 
 							if (!testrun && (!string.IsNullOrEmpty(Project.ProjErr) || AGPVars.STATUS.StatusIsCancelled()))
