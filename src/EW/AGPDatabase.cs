@@ -471,14 +471,12 @@ namespace EW
 
         private void SetTableItem(string Index)
         {
-            AGPTable Item = TableItem(Index);
-            Item = null;
+            TableItem(Index);
         }
 
         private void SetTableItem(int Index)
         {
-            AGPTable Item = TableItem(Index);
-            Item = null;
+            TableItem(Index);
         }
 
         /// <summary>
@@ -505,8 +503,7 @@ namespace EW
         /// </summary>
         public void SetTableSeq(int Index)
         {
-            AGPTable Item = TableSeq(Index);
-            Item = null;
+            TableSeq(Index);
         }
 
         /// <summary>

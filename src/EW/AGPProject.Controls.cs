@@ -114,7 +114,7 @@ namespace EW
             {
                 PropertyInfo p = o.GetType().GetProperty(Prefix + a.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                 if (p != null && p.CanWrite)
-                    p.SetValue(o, p.PropertyType == typeof(bool) ? (object)common.ConvertToBoolean(a.Value) : a.Value, null);
+                    p.SetValue(o, p.PropertyType == typeof(bool) ? common.ConvertToBoolean(a.Value) : a.Value, null);
             }
         }
 

@@ -269,7 +269,7 @@ namespace EW
                         // ExpressionStatement nodes return a bool. Other statement kinds, such as
                         // declarations, fall to the default branch in GetCondExpr and count as
                         // true.
-                        result = (bool)GetCondExpr((Node)item, currentTable, currentField);
+                        result = (bool)GetCondExpr(item, currentTable, currentField);
                         if (!result)
                             return false;
                     }
@@ -313,14 +313,14 @@ namespace EW
                     // Both operands are always evaluated, with no short-circuit, and each must
                     // yield a bool or the cast throws. For example, "proj.A || 1" throws, because
                     // the literal 1 is a double.
-                    bool l = (bool)GetCondExpr((Node)le.Left, currentTable, currentField);
-                    bool r = (bool)GetCondExpr((Node)le.Right, currentTable, currentField);
+                    bool l = (bool)GetCondExpr(le.Left, currentTable, currentField);
+                    bool r = (bool)GetCondExpr(le.Right, currentTable, currentField);
                     result = (l && r);
                 }
                 else if (le.Operator == BinaryOperator.LogicalOr)
                 {
-                    bool l = (bool)GetCondExpr((Node)le.Left, currentTable, currentField);
-                    bool r = (bool)GetCondExpr((Node)le.Right, currentTable, currentField);
+                    bool l = (bool)GetCondExpr(le.Left, currentTable, currentField);
+                    bool r = (bool)GetCondExpr(le.Right, currentTable, currentField);
                     result = (l || r);
                 }
                 else
@@ -329,8 +329,8 @@ namespace EW
             else if (item.Type == Nodes.BinaryExpression)
             {
                 BinaryExpression be = (BinaryExpression)item;
-                object l = GetCondExpr((Node)be.Left, currentTable, currentField);
-                object r = GetCondExpr((Node)be.Right, currentTable, currentField);
+                object l = GetCondExpr(be.Left, currentTable, currentField);
+                object r = GetCondExpr(be.Right, currentTable, currentField);
 
                 // Esprima gives numeric literals as doubles, while reflected properties are often
                 // ints, so the right side is converted to the left side's numeric type. Example:
@@ -398,8 +398,8 @@ namespace EW
                 // identifiers that evaluate to their own names, and those names drive the
                 // reflection lookups below.
                 MemberExpression sme = (MemberExpression)item;
-                string expr = (string)GetCondExpr((Node)sme.Object, currentTable, currentField);
-                string prp = (string)GetCondExpr((Node)sme.Property, currentTable, currentField);
+                string expr = (string)GetCondExpr(sme.Object, currentTable, currentField);
+                string prp = (string)GetCondExpr(sme.Property, currentTable, currentField);
 
                 PropertyInfo pi = null;
                 object r = null;
@@ -466,7 +466,7 @@ namespace EW
             else if (item.Type == Nodes.UnaryExpression)
             {
                 UnaryExpression ue = (UnaryExpression)item;
-                object r = GetCondExpr((Node)ue.Argument, currentTable, currentField);
+                object r = GetCondExpr(ue.Argument, currentTable, currentField);
                 // Null counts as false. Numbers and bools convert by value, but strings other than
                 // "True" or "False" make Convert.ToBoolean throw. Operators other than ! return
                 // the operand's truth value, so "-1" is true.

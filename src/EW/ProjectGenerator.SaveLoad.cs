@@ -433,8 +433,7 @@ namespace EW
             string strFormatJson = common.LoadRegValue("HKCU", common.reg_Section_Settings_General, "FormatJson");
             bool useFormatJson = common.ConvertToBoolean(strFormatJson);
 
-            string s = JsonConvert.SerializeObject(this.Project, useFormatJson ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None);
-            return s;
+            return JsonConvert.SerializeObject(this.Project, useFormatJson ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None);
         }
 
         /// <summary>

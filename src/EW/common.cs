@@ -228,8 +228,7 @@ namespace EW
 
         internal static string ProperPathName(string str)
         {
-            string s = str.Replace("/", "").Replace(" ", "");
-            return s;
+            return str.Replace("/", "").Replace(" ", "");
         }
 
         // Force create/check folder
@@ -255,7 +254,7 @@ namespace EW
             int ca = cnt_all;
             if (ca == 0) ca = 1;
             if (c > ca) c = ca;
-            return Convert.ToInt32((decimal)c / (decimal)ca * 100);
+            return Convert.ToInt32((decimal)c / ca * 100);
         }
 
         // Format date/time for SQL
@@ -322,8 +321,7 @@ namespace EW
         // Get extension folder
         internal static string GetExtensionFolder(string xmlFile, bool alwaysLoadFromRegistry = false)
         {
-            string extFolder = GetExtensionRootFolder(alwaysLoadFromRegistry, xmlFile);
-            return extFolder;
+            return GetExtensionRootFolder(alwaysLoadFromRegistry, xmlFile);
         }
 
         // Get extension file name by xml file
@@ -362,8 +360,7 @@ namespace EW
         // Get Custom View Tag folder
         internal static string GetCustomViewTagFolder(string xmlFile)
         {
-            string customviewtagFolder = GetCustomViewTagRootFolder();
-            return customviewtagFolder;
+            return GetCustomViewTagRootFolder();
         }
 
         // Get root folder of Custom Edit Tag
@@ -394,8 +391,7 @@ namespace EW
         // Get Custom Edit Tag folder
         internal static string GetCustomEditTagFolder(string xmlFile)
         {
-            string customedittagFolder = GetCustomEditTagRootFolder();
-            return customedittagFolder;
+            return GetCustomEditTagRootFolder();
         }
 
         // Get scoped folder
@@ -813,22 +809,19 @@ namespace EW
         // Get file path
         internal static string GetFilePath(string sPath)
         {
-            string fp = Path.GetDirectoryName(sPath);
-            return fp;
+            return Path.GetDirectoryName(sPath);
         }
 
         // Get file name
         internal static string GetFileName(string sPath)
         {
-            string fn = Path.GetFileName(sPath);
-            return fn;
+            return Path.GetFileName(sPath);
         }
 
         // Get file name without extension
         internal static string GetFileNameWithoutExtension(string sPath)
         {
-            string nx = Path.GetFileNameWithoutExtension(sPath);
-            return nx;
+            return Path.GetFileNameWithoutExtension(sPath);
         }
 
         // Get file extension
@@ -1177,8 +1170,7 @@ namespace EW
                 let w3 = lowerCaseNextToNumber.Replace(w2, m => m.Value.ToUpper())
                 select upperCaseInside.Replace(w3, m => m.Value.ToLower());
 
-            var output = string.Concat(pascalCase);
-            return output;
+            return string.Concat(pascalCase);
         }
 
         // Encrypt data
